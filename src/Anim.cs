@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -77,6 +78,63 @@ namespace SolsaTec
                 mf.Activate();
                 return r;
             }
+        }
+    }
+
+    internal interface IAnimated
+    {
+        void AnimTick(bool hovered);
+    }
+
+    // Um único timer de UI anima todos os controles registrados, dizendo a cada um se o mouse está em cima.
+    internal static class Anim
+    {
+        private static readonly List<Control> items = new List<Control>();
+        private static Timer timer;
+
+        public static void Register(Control c)
+        {
+            items.Add(c);
+            c.Disposed += (s, e) => items.Remove(c);
+            if (timer != null) return;
+            timer = new Timer { Interval = 15 };
+            timer.Tick += (s, e) =>
+            {
+                Point mouse = Control.MousePosition;
+                foreach (Control x in items.ToArray())
+                {
+                    if (!x.IsHandleCreated || !x.Visible) continue;
+                    try { ((IAnimated)x).AnimTick(x.ClientRectangle.Contains(x.PointToClient(mouse))); }
+                    catch (Exception ex) { Log.Write("Anim: " + ex.Message); }
+                }
+            };
+            timer.Start();
+        }
+
+        public static bool Step(ref float current, float target, float speed)
+        {
+            if (current == target) return false;
+            float d = target - current;
+            current = Math.Abs(d) < 0.01f ? target : current + d * speed;
+            return true;
+        }
+
+        public static Color Mix(Color a, Color b, float t)
+        {
+            t = Math.Max(0, Math.Min(1, t));
+            return Color.FromArgb((int)(a.A + (b.A - a.A) * t), (int)(a.R + (b.R - a.R) * t), (int)(a.G + (b.G - a.G) * t), (int)(a.B + (b.B - a.B) * t));
+        }
+
+        // A cor por trás do controle: o cartão arredondado onde ele está ou o primeiro fundo opaco acima dele.
+        public static Color Back(Control c)
+        {
+            for (Control p = c.Parent; p != null; p = p.Parent)
+            {
+                RoundPanel rp = p as RoundPanel;
+                if (rp != null) return rp.Fill;
+                if (p.BackColor.A == 255) return p.BackColor;
+            }
+            return Theme.Bg;
         }
     }
 }

@@ -222,4 +222,37 @@ namespace SolsaTec
             return string.Join("; ", rows.Select(r => r.Name + ": " + r.Before + " → " + r.After + " (" + r.Result + ")"));
         }
     }
+
+    /// <summary>
+    /// Result of Meter.Take, saved in Settings (m_before, m_after, m_afterboot). Same ';' format as
+    /// Snapshot.Serialize, invariant culture; Parse gives null for null or malformed text.
+    /// </summary>
+    class Measurement
+    {
+        public DateTime When = DateTime.Now, BootWhen;
+        public double CpuPct, RamGB, RamPct, Processes;
+        public int BootSec, Samples;
+        public bool Noisy;
+
+        static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+
+        public string Serialize()
+        {
+            return string.Join(";", new[] { When.Ticks.ToString(Inv), CpuPct.ToString("0.00", Inv), RamGB.ToString("0.00", Inv),
+                RamPct.ToString("0.0", Inv), Processes.ToString("0.0", Inv), BootSec.ToString(Inv), BootWhen.Ticks.ToString(Inv),
+                Samples.ToString(Inv), Noisy ? "1" : "0" });
+        }
+
+        public static Measurement Parse(string s)
+        {
+            try
+            {
+                var p = s.Split(';');
+                return new Measurement { When = new DateTime(long.Parse(p[0], Inv)), CpuPct = double.Parse(p[1], Inv), RamGB = double.Parse(p[2], Inv),
+                    RamPct = double.Parse(p[3], Inv), Processes = double.Parse(p[4], Inv), BootSec = int.Parse(p[5], Inv),
+                    BootWhen = new DateTime(long.Parse(p[6], Inv)), Samples = int.Parse(p[7], Inv), Noisy = p[8] == "1" };
+            }
+            catch { return null; }
+        }
+    }
 }

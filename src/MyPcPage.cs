@@ -309,13 +309,14 @@ namespace SolsaTec
             if (busy) return;
             busy = true;
             testBtn.Enabled = false;
-            string gw = Net.Gateway();
+            // Each target can be pointed elsewhere in config.txt (ping_router, ping_cloudflare, ping_google).
+            string gw = Settings.Get("ping_router") ?? Net.Gateway();
             // target: null = não há como medir.
             Tuple<string, string>[] targets =
             {
                 Tuple.Create(L.T("Roteador"), gw),
-                Tuple.Create(L.T("Internet (Cloudflare 1.1.1.1)"), "1.1.1.1"),
-                Tuple.Create(L.T("Internet (Google 8.8.8.8)"), "8.8.8.8"),
+                Tuple.Create(L.T("Internet (Cloudflare 1.1.1.1)"), Settings.Get("ping_cloudflare") ?? "1.1.1.1"),
+                Tuple.Create(L.T("Internet (Google 8.8.8.8)"), Settings.Get("ping_google") ?? "8.8.8.8"),
             };
             for (int i = 0; i < targets.Length; i++)
             {

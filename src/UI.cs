@@ -117,6 +117,11 @@ namespace SolsaTec
             return row;
         }
 
+        protected InfoRow AddRow(string title, string detail = "")
+        {
+            return AddRow(title, detail, Theme.Border);
+        }
+
         // Removes every row — with the scroll host frozen so nothing can
         // repaint against half-removed children, and disposal done last.
         protected void ClearStack()
