@@ -17,7 +17,7 @@ namespace SolsaTec
         public static MainForm Instance { get; private set; }
 
         // Subpáginas acendem o botão da página de onde se chega a elas.
-        private static readonly Dictionary<string, string> Parent = new Dictionary<string, string>
+        private static readonly Dictionary<string, string> ParentPage = new Dictionary<string, string>
             { { "limpeza", "otimizar" }, { "inicializacao", "otimizar" }, { "apps", "otimizar" }, { "processos", "meupc" } };
 
         private readonly Dictionary<string, PageBase> pages = new Dictionary<string, PageBase>();
@@ -125,7 +125,7 @@ namespace SolsaTec
             p.Visible = true;
             p.BringToFront();
             current = key;
-            string lit = Parent.ContainsKey(key) ? Parent[key] : key;
+            string lit = ParentPage.ContainsKey(key) ? ParentPage[key] : key;
             foreach (NavButton b in nav) b.Selected = b.Key == lit;
             p.OnPageShown();
         }
