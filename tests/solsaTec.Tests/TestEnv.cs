@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -56,23 +57,34 @@ namespace SolsaTec.Tests
             return d;
         }
 
-        /// <summary>Runs a body on a UI thread of its own, where async continuations come back through the message loop.</summary>
+        /// <summary>Runs a body on the one UI thread of the tests (Mono's WinForms marshals async continuations to the first),
+        /// where async continuations come back through the message loop.</summary>
         public static void Ui(Action body)
         {
-            Exception err = null;
-            var t = new Thread(() =>
+            lock (Work)
             {
-                try
+                if (uiThread == null)
                 {
-                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                    body();
+                    uiThread = new Thread(() =>
+                    {
+                        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                        foreach (Action a in Work.GetConsumingEnumerable()) a();
+                    }) { IsBackground = true };
+                    uiThread.SetApartmentState(ApartmentState.STA);
+                    uiThread.Start();
                 }
-                catch (Exception e) { err = e; }
-            });
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start(); t.Join();
+            }
+            Exception err = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                Work.Add(() => { try { body(); } catch (Exception e) { err = e; } finally { done.Set(); } });
+                done.Wait();
+            }
             if (err != null) throw new Exception("UI: " + err.Message, err);
         }
+
+        private static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = new System.Collections.Concurrent.BlockingCollection<Action>();
+        private static Thread uiThread;
 
         public static void Pump(Func<bool> until, int timeoutMs = 60000)
         {
@@ -81,8 +93,17 @@ namespace SolsaTec.Tests
             {
                 Application.DoEvents();
                 Thread.Sleep(20);
-                Assert.True(sw.ElapsedMilliseconds < timeoutMs, "timed out");
+                Assert.True(sw.ElapsedMilliseconds < timeoutMs, "timed out; open: " + string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + (f.Modal ? "*" : ""))));
             }
+        }
+
+        /// <summary>Answers every modal dialog (message boxes, reports, confirmations) that opens while the timer runs.</summary>
+        public static System.Windows.Forms.Timer Answer(DialogResult r)
+        {
+            var t = new System.Windows.Forms.Timer { Interval = 200 };
+            t.Tick += (s, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) if (f.Modal) f.DialogResult = r; };
+            t.Start();
+            return t;
         }
 
         public static T Field<T>(object o, string name)

@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace SolsaTec.Tests
+{
+    public class MainFormTests
+    {
+        public MainFormTests() { TestEnv.Init(); }
+
+        static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
+
+        [Fact]
+        public void SidebarSwitchesPagesAndSettingsRedrawsInTheOtherTheme()
+        {
+            TestEnv.Ui(() =>
+            {
+                Settings.Set("theme", "dark");
+                Theme.Reload();
+                var dark = Theme.Bg;
+                var f = new MainForm();
+                f.Show();
+                var pages = TestEnv.Field<Dictionary<string, PageBase>>(f, "pages");
+                foreach (NavButton b in All(f).OfType<NavButton>().ToList())
+                {
+                    TestEnv.Call(b, "OnClick", EventArgs.Empty);
+                    Application.DoEvents();
+                    Assert.True(b.Selected);
+                    Assert.True(pages[b.Key].Visible);
+                    Assert.Single(pages.Values, p => p.Visible);
+                }
+                Assert.Equal(new[] { "inicio", "otimizar", "jogos", "meupc", "historico", "config" }, pages.Keys.ToArray());
+                f.Navigate("limpeza");
+                Assert.True(All(f).OfType<NavButton>().Single(b => b.Selected).Key == "otimizar");
+
+                f.Navigate("config");
+                var light = All(pages["config"]).OfType<ModernButton>().Single(b => b.Text == L.T("Claro"));
+                light.PerformClick();
+                TestEnv.Pump(() => !Theme.Dark);
+                Application.DoEvents();
+                Assert.Equal("light", Settings.Get("theme"));
+                Assert.NotEqual(dark, Theme.Bg);
+                Assert.Equal(Theme.Bg, f.BackColor);
+                Assert.True(pages["config"].Visible);
+                Assert.Single(pages);
+                f.Dispose();
+                Settings.Set("theme", "dark");
+                Theme.Reload();
+            });
+        }
+    }
+}
