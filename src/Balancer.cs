@@ -109,8 +109,9 @@ namespace SolsaTec
                         // Reading MainModule can throw for protected or 64-bit processes from a
                         // 32-bit host; the catch then records the PID as skipped.
                         string path = p.MainModule.FileName;
-                        if (path.StartsWith(winDir,
-                                StringComparison.OrdinalIgnoreCase) ||
+                        // Without a Windows folder (winDir "") no path is Windows' own.
+                        if ((winDir != "" && path.StartsWith(winDir,
+                                StringComparison.OrdinalIgnoreCase)) ||
                             (gameDir != null && path.StartsWith(gameDir,
                                 StringComparison.OrdinalIgnoreCase)) ||
                             GameWatcher.IsLibraryGame(path))
