@@ -81,7 +81,7 @@ namespace SolsaTec.Tests
         [Fact]
         public void PowerPlansSwitchThroughPowercfgAndUndo()
         {
-            Directory.Delete(Path.Combine(TestEnv.StubState, "powercfg"), true);
+            TestEnv.ResetStub("powercfg");
             string name;
             Assert.Equal(Power.Balanced, Power.ActiveGuid(out name));
             Assert.True(Diagnostics.ApplyHighPerformance(null));
@@ -99,6 +99,40 @@ namespace SolsaTec.Tests
             Assert.Null(History.Undo(high));
             Assert.Equal(Power.Balanced, Power.ActiveGuid(out name));
             Assert.Equal("Balanced", name);
+        }
+
+        [Fact]
+        public void AdvancedPowerRowSwitchesBalancedHighUltimateAndBack()
+        {
+            TestEnv.ResetStub("powercfg");
+            TestEnv.Ui(() =>
+            {
+                var page = new OptimizePage();
+                TestEnv.Show(page);
+                page.OnPageShown();
+                Func<string, ModernButton> chip = t => { ModernButton b = null; TestEnv.Pump(() => !TestEnv.Field<bool>(page, "busy") && (b = Find(page, t)) != null); return b; };
+                Assert.True(chip(L.T("Equilibrado")).Primary);
+                string name;
+                foreach (string t in new[] { L.T("Alto"), L.T("Máximo"), L.T("Equilibrado") })
+                {
+                    chip(t).PerformClick();
+                    TestEnv.Pump(() => { var b = Find(page, t); return b != null && b.Primary; });
+                }
+                Assert.Equal(Power.Balanced, Power.ActiveGuid(out name));
+                page.FindForm().Dispose();
+            });
+        }
+
+        static ModernButton Find(Control c, string text, bool inRow = false)
+        {
+            foreach (Control x in c.Controls)
+            {
+                bool row = inRow || (x is InfoRow && ((InfoRow)x).Title == L.T("Plano de energia"));
+                if (row && x is ModernButton && x.Text == text) return (ModernButton)x;
+                var f = Find(x, text, row);
+                if (f != null) return f;
+            }
+            return null;
         }
 
         [Fact]

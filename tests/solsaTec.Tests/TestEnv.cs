@@ -50,6 +50,8 @@ namespace SolsaTec.Tests
 
         public static string Stub(string file) { string p = Path.Combine(StubState, file); return File.Exists(p) ? File.ReadAllText(p) : ""; }
 
+        public static void ResetStub(string dir) { string p = Path.Combine(StubState, dir); if (Directory.Exists(p)) Directory.Delete(p, true); }
+
         public static string NewDir(string name)
         {
             string d = Path.Combine(Home, "data", name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
