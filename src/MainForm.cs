@@ -72,6 +72,7 @@ namespace SolsaTec
             side = new DBPanel { Dock = DockStyle.Left, Width = Theme.S(220), BackColor = Theme.Card, Padding = new Padding(Theme.S(12)) };
             var brand = Theme.Lbl(L.T("solsaTec v") + Version, Theme.Subtitle, Theme.Text, true);
             brand.Location = new Point(Theme.S(16), Theme.S(22));
+            brand.Click += (s, e) => { if (++brandClicks % 7 == 0) ToggleDev(); };
             var by = Theme.Lbl(L.T("by solsaRen"), Theme.Small, Theme.Muted, true);
             by.Location = new Point(Theme.S(18), Theme.S(52));
             var tagline = Theme.Lbl(L.T("Velocidade real, sem truques."), Theme.Small, Theme.Muted, false);
@@ -92,6 +93,17 @@ namespace SolsaTec
             }
             Controls.Add(content);
             Controls.Add(side);
+        }
+
+        // Sete cliques na marca ligam ou desligam o modo desenvolvedor (seção no topo de Configurações).
+        private int brandClicks;
+        private void ToggleDev()
+        {
+            bool on = Settings.Get("dev") != "1";
+            Settings.Set("dev", on ? "1" : null);
+            PageBase cfg;
+            if (pages.TryGetValue("config", out cfg)) { pages.Remove("config"); cfg.Dispose(); if (current == "config") Navigate("config"); }
+            MessageBox.Show(this, on ? L.T("Modo desenvolvedor ativado. A opção \"Capturar meu perfil NVIDIA\" está no topo de Configurações.") : L.T("Modo desenvolvedor desativado."), "solsaTec");
         }
 
         private static PageBase Make(string key)

@@ -50,5 +50,27 @@ namespace SolsaTec.Tests
                 Theme.Reload();
             });
         }
+
+        [Fact]
+        public void SevenClicksOnTheBrandToggleDeveloperMode()
+        {
+            TestEnv.Ui(() =>
+            {
+                var f = new MainForm();
+                f.Show();
+                f.Navigate("config");
+                Label brand = All(f).OfType<Label>().Single(l => l.Text == L.T("solsaTec v") + MainForm.Version);
+                var answer = TestEnv.Answer(DialogResult.OK);
+                for (int i = 0; i < 7; i++) TestEnv.Call(brand, "OnClick", EventArgs.Empty);
+                Assert.Equal("1", Settings.Get("dev"));
+                var pages = TestEnv.Field<Dictionary<string, PageBase>>(f, "pages");
+                Assert.Contains(All(pages["config"]).OfType<ModernButton>(), b => b.Text == L.T("Capturar meu perfil NVIDIA"));
+                for (int i = 0; i < 7; i++) TestEnv.Call(brand, "OnClick", EventArgs.Empty);
+                answer.Stop();
+                Assert.Null(Settings.Get("dev"));
+                Assert.DoesNotContain(All(pages["config"]).OfType<ModernButton>(), b => b.Text == L.T("Capturar meu perfil NVIDIA"));
+                f.Dispose();
+            });
+        }
     }
 }
