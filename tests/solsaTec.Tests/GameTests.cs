@@ -74,21 +74,33 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
-        public void ProcessMonitorSeesAStartedProcessAndKillEndsIt()
+        public void ProcessesPageListsAStartedProcessAndFinalizarEndsIt()
         {
-            using (Process p = StartNamed("solsatest"))
+            // Started through a shell in the background: Mono reports no CPU time for its own children.
+            string exe = Path.Combine(TestEnv.NewDir("bin"), "solsaspin");
+            File.Copy("/bin/sh", exe);
+            int pid = int.Parse(Proc.Run("sh", "-c \"'" + exe + "' -c 'while :; do :; done' >/dev/null 2>&1 & echo $!\"").Output.Trim());
+            TestEnv.Ui(() =>
             {
-                var pm = new ProcessMonitor();
-                pm.Sample();
-                System.Threading.Thread.Sleep(300);
-                ProcGroup g = pm.Sample().Single(x => x.Pids.Contains(p.Id));
-                Assert.Equal("solsatest", g.Name);
-                Assert.EndsWith("/solsatest", g.Path);
+                var page = new ProcessesPage();
+                TestEnv.Show(page);
+                page.OnPageShown();
+                var list = TestEnv.Field<ListView>(page, "list");
+                ListViewItem li = null;
+                TestEnv.Pump(() => (li = list.Items.Cast<ListViewItem>().FirstOrDefault(x => ((ProcGroup)x.Tag).Pids.Contains(pid) && ((ProcGroup)x.Tag).Cpu > 10)) != null);
+                var g = (ProcGroup)li.Tag;
+                Assert.Equal("solsaspin", g.Name);
+                Assert.Equal(exe, g.Path);
                 Assert.False(g.System);
                 Assert.True(g.Mem > 0);
-                Assert.Equal(1, ProcessMonitor.Kill(g));
-                Assert.True(p.WaitForExit(3000));
-            }
+                li.Selected = true;
+                var answer = TestEnv.Answer(DialogResult.Yes);
+                TestEnv.Call(page, "Kill");
+                answer.Stop();
+                page.FindForm().Dispose();
+            });
+            string stat = "/proc/" + pid + "/stat";
+            Assert.True(!File.Exists(stat) || File.ReadAllText(stat).Contains(") Z "), "still running");
         }
 
         [Fact]

@@ -136,6 +136,31 @@ namespace SolsaTec.Tests
         }
 
         [Fact]
+        public void RebootOfferGoesThroughTheShutdownStandIn()
+        {
+            TestEnv.ResetStub("shutdown.log");
+            TestEnv.Ui(() =>
+            {
+                var answer = TestEnv.Answer(DialogResult.Yes);
+                OptPageBase.OfferReboot(null, "x");
+                answer.Stop();
+            });
+            Assert.StartsWith("/r /t 5", TestEnv.Stub("shutdown.log"));
+            Assert.Equal(L.T("Reiniciou o PC para concluir ajustes"), History.Items.Last().Description);
+        }
+
+        [Fact]
+        public void HibernationTurnsOffThroughPowercfgAndUndoes()
+        {
+            Assert.True(Hibernation.Disable());
+            Assert.Equal("off", TestEnv.Stub("powercfg/hibernate").Trim());
+            Change c = History.Items.Last();
+            Assert.Equal("HIBER", c.UndoType);
+            Assert.Null(History.Undo(c));
+            Assert.Equal("on", TestEnv.Stub("powercfg/hibernate").Trim());
+        }
+
+        [Fact]
         public void PowerPlansAreRecognised()
         {
             Assert.True(Power.LooksUltimate(Power.Ultimate.ToUpperInvariant(), "x"));

@@ -50,7 +50,7 @@ namespace SolsaTec.Tests
 
         public static string Stub(string file) { string p = Path.Combine(StubState, file); return File.Exists(p) ? File.ReadAllText(p) : ""; }
 
-        public static void ResetStub(string dir) { string p = Path.Combine(StubState, dir); if (Directory.Exists(p)) Directory.Delete(p, true); }
+        public static void ResetStub(string name) { string p = Path.Combine(StubState, name); if (Directory.Exists(p)) Directory.Delete(p, true); else File.Delete(p); }
 
         public static string NewDir(string name)
         {
