@@ -116,8 +116,11 @@ namespace SolsaTec.Tests
                 var watcher = TestEnv.Field<GameWatcher>(f, "watcher");
                 TestEnv.Field<Timer>(watcher, "timer").Interval = 100;
                 Assert.True(TestEnv.Field<Timer>(watcher, "timer").Enabled, "timer");
+                Process chat = StartNamed("chatapp");
+                GameBoost.Chosen = new List<string> { "chatapp" };
                 Process p = StartNamed("testgame");
                 TestEnv.Pump(() => GameBoost.Active && GameBoost.AutoStarted);
+                Assert.True(chat.WaitForExit(5000), "chosen app closed");
                 Assert.True(Balancer.Running, "balancer");
                 string name;
                 Assert.True(Power.IsPerformance(Power.ActiveGuid(out name), name), name);

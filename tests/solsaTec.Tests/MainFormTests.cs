@@ -72,5 +72,28 @@ namespace SolsaTec.Tests
                 f.Dispose();
             });
         }
+
+        [Fact]
+        public void TrayArgumentStartsHiddenAndClosingStaysInTheTrayWhileInBackground()
+        {
+            TestEnv.Ui(() =>
+            {
+                var f = new MainForm(true);
+                f.Show();
+                TestEnv.Pump(() => !f.Visible, 5000);
+                f.Dispose();
+
+                Settings.Set("autostart_path", "/x/solsaTec.exe");
+                f = new MainForm();
+                f.Show();
+                f.Close();
+                Application.DoEvents();
+                Assert.False(f.IsDisposed);
+                Assert.False(f.Visible);
+                Settings.Set("autostart_path", null);
+                f.Close();
+                Assert.True(f.IsDisposed);
+            });
+        }
     }
 }
