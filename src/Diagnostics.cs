@@ -25,8 +25,6 @@ namespace SolsaTec
 
     static class Diagnostics
     {
-        private const string PowerSaver = "a1841308-3541-4fab-bc81-f71556f20b4a";
-
         public static string XmpHelp
         {
             get
@@ -182,7 +180,7 @@ namespace SolsaTec
         {
             string name, guid = Power.ActiveGuid(out name);
             if (guid == null) return null;
-            if (guid == PowerSaver)
+            if (guid == Power.Saver)
                 return F("power_saver", Severity.Warning, L.T("Plano de energia em Economia"),
                     L.T("O plano de economia limita bastante o processador. Para uso normal, o Equilibrado é o recomendado."),
                     A(L.T("Usar Equilibrado"), true, o => ApplyPlan(Power.Balanced, L.T("Equilibrado"))));
