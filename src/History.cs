@@ -43,27 +43,41 @@ namespace SolsaTec
             return sb.ToString();
         }
 
+        // Relido a cada uso: outro processo (a limpeza semanal, /autoclean) pode ter gravado no arquivo.
+        // O que já estava carregado continua o mesmo objeto, para Undo marcar a linha certa.
         private static void Load()
         {
-            if (items != null) return;
-            items = new List<Change>();
+            var read = new List<Change>();
             try
             {
-                if (!File.Exists(Paths.HistoryFile)) return;
-                foreach (string line in File.ReadAllLines(Paths.HistoryFile, Encoding.UTF8))
-                {
-                    string[] f = line.Split('\t').Select(Unesc).ToArray();
-                    // Linhas incompletas ou corrompidas são ignoradas.
-                    long ticks;
-                    if (f.Length < 8 || !long.TryParse(f[0], out ticks)) continue;
-                    items.Add(new Change { When = new DateTime(ticks), Category = f[1], Description = f[2], UndoType = f[3], UndoData = f[4], Group = f[5], GroupLabel = f[6], Undone = f[7] == "1" });
-                }
+                if (File.Exists(Paths.HistoryFile))
+                    foreach (string line in File.ReadAllLines(Paths.HistoryFile, Encoding.UTF8))
+                    {
+                        string[] f = line.Split('\t').Select(Unesc).ToArray();
+                        // Linhas incompletas ou corrompidas são ignoradas.
+                        long ticks;
+                        if (f.Length < 8 || !long.TryParse(f[0], out ticks)) continue;
+                        read.Add(new Change { When = new DateTime(ticks), Category = f[1], Description = f[2], UndoType = f[3], UndoData = f[4], Group = f[5], GroupLabel = f[6], Undone = f[7] == "1" });
+                    }
             }
             catch (Exception ex) { Log.Write("Histórico: " + ex.Message); }
+            var left = items ?? new List<Change>();
+            var merged = new List<Change>();
+            foreach (Change n in read)
+            {
+                Change o = left.FirstOrDefault(x => x.When == n.When && x.Description == n.Description && x.UndoData == n.UndoData);
+                if (o == null) { merged.Add(n); continue; }
+                left.Remove(o);
+                o.Undone |= n.Undone;
+                merged.Add(o);
+            }
+            // Nada sai do arquivo: o que não foi lido (arquivo em gravação ou ilegível) continua.
+            items = merged.Concat(left).OrderBy(c => c.When).ToList();
         }
 
         private static void Save()
         {
+            Load();
             try
             {
                 File.WriteAllLines(Paths.HistoryFile, items.Select(c => string.Join("\t", new[] { c.When.Ticks.ToString(), c.Category, c.Description, c.UndoType, c.UndoData, c.Group, c.GroupLabel, c.Undone ? "1" : "0" }.Select(Esc))), Encoding.UTF8);

@@ -137,6 +137,7 @@ namespace SolsaTec.Tests
             string oldF = Path.Combine(tmp, "old.tmp"), newF = Path.Combine(tmp, "new.tmp");
             File.WriteAllText(oldF, "velho"); File.WriteAllText(newF, "novo");
             File.SetLastWriteTimeUtc(oldF, DateTime.UtcNow.AddDays(-3)); File.SetLastAccessTimeUtc(oldF, DateTime.UtcNow.AddDays(-3));
+            History.AddInfo("Cat", "antes da limpeza semanal");
             var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(TestEnv.Repo, "bin/Debug/net48/solsaTec.exe") + "\" /autoclean")
                 { UseShellExecute = false, WorkingDirectory = cwd };
             psi.EnvironmentVariables["TMPDIR"] = tmp;
@@ -148,8 +149,20 @@ namespace SolsaTec.Tests
             }
             Assert.False(File.Exists(oldF));
             Assert.True(File.Exists(newF));
-            typeof(History).GetField("items", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
-            Assert.Equal(L.T("Limpeza automática"), Last().Category);
+            Change weekly = Last();
+            Assert.Equal(L.T("Limpeza automática"), weekly.Category);
+
+            // Another process's entries stay beside this one's Add and Undo, and can be undone here.
+            File.AppendAllText(Paths.HistoryFile, DateTime.Now.Ticks + "\tOutro\tde outro processo\tREG\tHKCU\u001fSoftware\\SolsaTecTest\u001fv\u001f-\t\t\t0\n");
+            Tweaks.SetGameMode(true);
+            Change mine = Last();
+            Assert.Null(History.Undo(mine));
+            Assert.Null(History.Undo(History.Items.Single(c => c.Description == "de outro processo")));
+            string[] lines = File.ReadAllLines(Paths.HistoryFile);
+            Assert.EndsWith("\t0", lines.Single(l => l.Contains(weekly.Description)));
+            Assert.EndsWith("\t1", lines.Single(l => l.Contains("de outro processo")));
+            Assert.EndsWith("\t1", lines.Last());
+            Assert.Contains(History.Items, c => c.Description == weekly.Description);
         }
     }
 }
