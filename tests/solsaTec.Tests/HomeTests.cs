@@ -152,12 +152,13 @@ namespace SolsaTec.Tests
         [Fact]
         public void HibernationTurnsOffThroughPowercfgAndUndoes()
         {
-            Assert.True(Hibernation.Disable());
-            Assert.Equal("off", TestEnv.Stub("powercfg/hibernate").Trim());
+            Opt row = Optimizations.Build(new Ctx { Hw = new Hw() }).Single(o => o.Id == "hiber");
+            Assert.True(row.TurnOn(null));
+            Assert.True(row.IsOn());
             Change c = History.Items.Last();
             Assert.Equal("HIBER", c.UndoType);
             Assert.Null(History.Undo(c));
-            Assert.Equal("on", TestEnv.Stub("powercfg/hibernate").Trim());
+            Assert.False(row.IsOn());
         }
 
         [Fact]
