@@ -77,7 +77,6 @@ namespace SolsaTec
 
         private static void Save()
         {
-            Load();
             try
             {
                 File.WriteAllLines(Paths.HistoryFile, items.Select(c => string.Join("\t", new[] { c.When.Ticks.ToString(), c.Category, c.Description, c.UndoType, c.UndoData, c.Group, c.GroupLabel, c.Undone ? "1" : "0" }.Select(Esc))), Encoding.UTF8);
@@ -122,7 +121,7 @@ namespace SolsaTec
             try { err = Run(c.UndoType, c.UndoData); }
             catch (Exception ex) { Log.Write("Desfazer " + c.UndoType + ": " + ex); return ex.Message; }
             if (err != null) return err;
-            lock (Lock) { c.Undone = true; Save(); }
+            lock (Lock) { Load(); c.Undone = true; Save(); }
             return null;
         }
 
