@@ -103,9 +103,9 @@ namespace SolsaTec
             DialogResult r = MessageBox.Show(FindForm(), L.T("Remover estes ") + sel.Count + L.T(" apps?\n\n") + string.Join("\n", sel.Select(a => "• " + a.Friendly)) + L.T("\n\nEles podem ser reinstalados depois pela Microsoft Store."),
                 "solsaTec", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             if (r != DialogResult.Yes) return;
-            // The remove button is not re-enabled here. Load2 re-enables it after the list has
-            // been reloaded, since the removed apps must leave the list first.
-            removeBtn.Enabled = false;
+            // The remove and reload buttons are not re-enabled here. Load2 re-enables them after
+            // the list has been reloaded, since the removed apps must leave the list first.
+            removeBtn.Enabled = reloadBtn.Enabled = false;
             int ok = 0;
             List<string> failed = new List<string>();
             foreach (AppxApp a in sel)

@@ -34,7 +34,7 @@ namespace SolsaTec
         }
 
         /// <summary>
-        /// The control sets its own height from its content. The header is 70+30, each row 44, then
+        /// The control sets its own height from its content. The header is 72+30, each row 44, then
         /// the notes block and a 14-pixel bottom margin. Any width change can change note wrapping
         /// and so the height.
         /// </summary>
@@ -44,7 +44,7 @@ namespace SolsaTec
             int pad = Theme.S(20);
             // These numbers must match the offsets used in OnPaint: 72+30 for the header and 44
             // per row.
-            int h = Theme.S(70) + Theme.S(30) + rows.Count * Theme.S(44) + (notes.Count > 0 ? Theme.S(10) + NotesHeight(Width - 2 * pad) : 0) + Theme.S(14);
+            int h = Theme.S(72) + Theme.S(30) + rows.Count * Theme.S(44) + (notes.Count > 0 ? Theme.S(10) + NotesHeight(Width - 2 * pad) : 0) + Theme.S(14);
             if (Height != h) Height = h;
         }
 

@@ -1628,7 +1628,7 @@ namespace SolsaTec
 "Isso leva alguns segundos.", "This takes a few seconds.",
 "Isso só faz a memória trabalhar na velocidade para a qual ela foi vendida.\n", "This just makes the memory run at the speed it was sold for.\n",
 "Isso volta TODAS as configurações 3D globais do Painel de Controle da NVIDIA para o padrão do driver, inclusive as que você mudou por conta própria. Os perfis de cada jogo não mudam.\n\nContinuar?", "This resets ALL global 3D settings in the NVIDIA Control Panel to driver defaults, including ones you changed yourself. Per-game profiles are not touched.\n\nContinue?",
-"Jogos", "Gaming",
+"Jogos", "Games",
 "Jogos em tela cheia que pedem 60 Hz passam a usar a taxa máxima do monitor.", "Fullscreen games that ask for 60 Hz use the monitor's maximum rate instead.",
 "Jogos: otimizar todos", "Games: optimize all",
 "Já está na maior taxa de atualização disponível nesta resolução.", "Already at the highest refresh rate available at this resolution.",

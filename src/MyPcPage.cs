@@ -84,7 +84,15 @@ namespace SolsaTec
                     try { wifi = Net.Wifi(); } catch { }
                 });
             }
-            catch (Exception ex) { Log.Write("Meu PC: " + ex); busy = false; return; }
+            catch (Exception ex)
+            {
+                // The loading row gives way to the error, and built is cleared so that showing the
+                // page again tries once more.
+                Log.Write("Meu PC: " + ex);
+                ClearStack();
+                AddRow(L.T("Não foi possível concluir a análise"), ex.Message, Theme.Warn);
+                built = false; busy = false; return;
+            }
 
             ClearStack();
             // Layout is suspended while the rows are added and resumed near the end, before

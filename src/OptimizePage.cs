@@ -114,6 +114,7 @@ namespace SolsaTec
                 await Task.Run(() =>
                 {
                     string plan = ctx?.PlanGuid;
+                    int startup = ctx?.StartupOn ?? -1;
                     if (recollect || ctx == null) ctx = Ctx.Collect(false);
                     else
                     {
@@ -127,9 +128,9 @@ namespace SolsaTec
                     var all = Optimizations.Build(ctx).Where(o => o.ShowInOptimize).ToList();
                     var newMap = all.ToDictionary(o => o, o => OptPageBase.SafeIsOn(o));
                     // Compares "id + 1/0" sequences in order. Any change in count, order, id or
-                    // on-state counts as changed, and so does another power plan (its row is not an
-                    // option here). An empty Stack forces a redraw.
-                    unchanged = !recollect && ctx.PlanGuid == plan && opts.Count == all.Count && Stack.Controls.Count > 0
+                    // on-state counts as changed, and so do another power plan and another startup
+                    // count (their rows are not options here). An empty Stack forces a redraw.
+                    unchanged = !recollect && ctx.PlanGuid == plan && ctx.StartupOn == startup && opts.Count == all.Count && Stack.Controls.Count > 0
                         && opts.Select(o => o.Id + (onMap.ContainsKey(o) && onMap[o] ? "1" : "0"))
                             .SequenceEqual(all.Select(o => o.Id + (newMap[o] ? "1" : "0")));
                     if (!unchanged) { opts = all; onMap = newMap; }

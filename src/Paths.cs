@@ -65,7 +65,8 @@ namespace SolsaTec
         private static void Load()
         {
             // The file is read once, lazily. After that all reads and writes use the in-memory
-            // dictionary.
+            // dictionary. A failed read leaves data null, so the next call reads again and no Set
+            // rewrites the file from an empty dictionary.
             if (data != null) return;
             data = new System.Collections.Generic.Dictionary<string, string>();
             try
@@ -79,20 +80,21 @@ namespace SolsaTec
                         if (i > 0) data[line.Substring(0, i)] = line.Substring(i + 1);
                     }
             }
-            catch { }
+            catch { data = null; }
         }
 
         public static string Get(string key)
         {
             Load();
-            string v; return data.TryGetValue(key, out v) ? v : null;
+            string v; return data != null && data.TryGetValue(key, out v) ? v : null;
         }
 
         public static void Set(string key, string value)
         {
             Load();
             // A null value deletes the key. The whole file is rewritten on every Set, and write
-            // errors are ignored.
+            // errors are ignored, as is a Set while the file cannot be read.
+            if (data == null) return;
             if (value == null) data.Remove(key); else data[key] = value;
             try { File.WriteAllLines(Paths.SettingsFile, System.Linq.Enumerable.Select(data, kv => kv.Key + "=" + kv.Value)); }
             catch { }

@@ -92,7 +92,7 @@ namespace SolsaTec
                         }
                 }
             }
-            catch { useWmi = false; counters.Clear(); }
+            catch { useWmi = false; foreach (var c in counters) c.Dispose(); counters.Clear(); }
             // Null means no zone produced a usable value.
             return best > double.MinValue ? Math.Round(best, 1) : (double?)null;
         }
@@ -174,6 +174,9 @@ namespace SolsaTec
                 // Each join is bounded at 2 s; background threads will not keep the process alive
                 // anyway.
                 foreach (var t in workers) t.Join(2000);
+                // A worker still running after its join keeps polling the event, so it is released
+                // only once every worker has ended.
+                if (workers.All(t => !t.IsAlive)) stop.Dispose();
                 if (pc != null) pc.Dispose();
                 if (util != null) util.Dispose();
                 sensor.Dispose();
@@ -183,7 +186,7 @@ namespace SolsaTec
             if (temps.Count > 0) { r.TempMin = temps.Min(); r.TempMax = temps.Max(); }
 
             // A cancelled run is returned without saving, so it never replaces the stored
-            // thermal_last.
+            // thermal_last; neither does a run with no reading.
             if (r.Cancelled)
             {
                 Log.Write("Teste de temperatura interrompido pelo usuário");
@@ -191,7 +194,7 @@ namespace SolsaTec
             }
             // Format is ticks;perf;baseMhz;battery in invariant culture, which Last parses back;
             // temperatures are not stored.
-            Settings.Set("thermal_last", r.When.Ticks.ToString(CultureInfo.InvariantCulture) + ";" + r.PerfPct.ToString("0.0", CultureInfo.InvariantCulture) + ";" + r.BaseMhz + ";" + (r.OnBattery ? "1" : "0"));
+            if (r.PerfPct > 0) Settings.Set("thermal_last", r.When.Ticks.ToString(CultureInfo.InvariantCulture) + ";" + r.PerfPct.ToString("0.0", CultureInfo.InvariantCulture) + ";" + r.BaseMhz + ";" + (r.OnBattery ? "1" : "0"));
             Log.Write(string.Format(CultureInfo.InvariantCulture, "Teste de temperatura: {0:0.0}% da base ({1} MHz), bateria={2}, sensor={3}-{4}", r.PerfPct, r.BaseMhz, r.OnBattery, r.TempMin, r.TempMax));
             return r;
         }

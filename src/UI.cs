@@ -233,12 +233,14 @@ namespace SolsaTec
         private async void Reload()
         {
             // The list is emptied before the background load, so it stays blank until the load
-            // finishes; a failed load shows an empty list with a zero count.
+            // finishes, and again after it, so overlapping loads do not add each item twice; a
+            // failed load shows an empty list with a zero count.
             list.Items.Clear();
             List<StartupItem> all;
             try { all = await System.Threading.Tasks.Task.Run(() => StartupManager.Load()); }
             catch (Exception ex) { Log.Write("Startup load: " + ex); all = new List<StartupItem>(); }
             list.BeginUpdate();
+            list.Items.Clear();
             foreach (var it in all)
             {
                 var li = new ListViewItem(it.Name) { Tag = it, UseItemStyleForSubItems = false, ForeColor = Theme.Text };

@@ -15,7 +15,8 @@ namespace SolsaTec
     internal static class NvidiaProfile
     {
         /// <summary>
-        /// NVAPI status codes; INCOMPATIBLE is -9, which Get and SetDword test as a literal.
+        /// NVAPI status codes; INCOMPATIBLE is -9, which Get and SetDword test as a literal and
+        /// Capture by name.
         /// </summary>
         const int OK = 0, END_ENUM = -7, NOT_FOUND = -160, INCOMPATIBLE = -9;
 
@@ -24,8 +25,8 @@ namespace SolsaTec
         // Só id, tipo e valor são gravados, nunca o predefinido.
         const int OffName = 4, OffId = 4100, OffType = 4104, OffLoc = 4108, OffPredef = 4112;
         /// <summary>
-        /// Not readonly: Get and SetDword switch to the smaller layout (12320 bytes, value at 8220)
-        /// when the driver returns -9, and keep it for the rest of the process.
+        /// Not readonly: Get, SetDword and Capture switch to the smaller layout (12320 bytes, value
+        /// at 8220) when the driver returns -9, and keep it for the rest of the process.
         /// </summary>
         static int size = 12328, curOff = 8224;
 
@@ -124,9 +125,9 @@ namespace SolsaTec
                 Predefined = Marshal.ReadInt32(buf, OffPredef) != 0,
                 Dword = (uint)Marshal.ReadInt32(buf, curOff),
             };
-            // Type 3 is read as a UTF-16 string and type 2 as ANSI; other types keep only Dword.
+            // Types 2 and 3 are both stored as UTF-16 strings; other types keep only Dword.
             if (v.Type == 3 || v.Type == 2)
-                v.Text = v.Type == 3 ? Marshal.PtrToStringUni(buf + curOff) : Marshal.PtrToStringAnsi(buf + curOff);
+                v.Text = Marshal.PtrToStringUni(buf + curOff);
             return v;
         }
 
@@ -380,6 +381,9 @@ namespace SolsaTec
                                 Marshal.WriteInt32(buf + i * size, 0, (int)Version);
                             }
                             int r = Fn<D_Enum>(0xAE3039DA).Invoke(s, p, start, ref n, buf);
+                            // Same fallback as Get and SetDword: after -9 the batch is asked again
+                            // with the smaller layout.
+                            if (r == INCOMPATIBLE && size == 12328) { size = 12320; curOff = 8220; continue; }
                             // END_ENUM or an empty batch ends the listing before Check, so neither
                             // is treated as an error.
                             if (r == END_ENUM || n == 0) break;

@@ -119,6 +119,13 @@ namespace SolsaTec.Tests
                     TestEnv.Pump(() => { var b = Find(page, t); return b != null && b.Primary; });
                 }
                 Assert.Equal(Power.Balanced, Power.ActiveGuid(out name));
+                // Another startup program, every option the same: shown again, the page counts it.
+                using (var k = Reg.Base("HKCU").CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) k.SetValue("Novo", @"C:\Novo\novo.exe");
+                page.OnPageShown();
+                TestEnv.Pump(() => !TestEnv.Field<bool>(page, "busy"));
+                var startup = TestEnv.Field<DBFlow>(page, "Stack").Controls.OfType<InfoRow>().Single(r => r.Title == L.T("Inicialização"));
+                Assert.StartsWith(StartupManager.Load().Count(i => i.Enabled) + " ", startup.Detail);
+                using (var k = Reg.Base("HKCU").OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true)) k.DeleteValue("Novo");
                 page.FindForm().Dispose();
             });
         }
