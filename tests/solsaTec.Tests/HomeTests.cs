@@ -130,16 +130,10 @@ namespace SolsaTec.Tests
             });
         }
 
-        static ModernButton Find(Control c, string text, bool inRow = false)
+        static ModernButton Find(Control c, string text)
         {
-            foreach (Control x in c.Controls)
-            {
-                bool row = inRow || (x is InfoRow && ((InfoRow)x).Title == L.T("Plano de energia"));
-                if (row && x is ModernButton && x.Text == text) return (ModernButton)x;
-                var f = Find(x, text, row);
-                if (f != null) return f;
-            }
-            return null;
+            return TestEnv.All(c).OfType<InfoRow>().Where(r => r.Title == L.T("Plano de energia"))
+                .SelectMany(TestEnv.All).OfType<ModernButton>().FirstOrDefault(b => b.Text == text);
         }
 
         [Fact]

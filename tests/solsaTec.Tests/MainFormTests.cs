@@ -10,8 +10,6 @@ namespace SolsaTec.Tests
     {
         public MainFormTests() { TestEnv.Init(); }
 
-        static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
-
         [Fact]
         public void SidebarSwitchesPagesAndSettingsRedrawsInTheOtherTheme()
         {
@@ -23,7 +21,7 @@ namespace SolsaTec.Tests
                 var f = new MainForm();
                 f.Show();
                 var pages = TestEnv.Field<Dictionary<string, PageBase>>(f, "pages");
-                foreach (NavButton b in All(f).OfType<NavButton>().ToList())
+                foreach (NavButton b in TestEnv.All(f).OfType<NavButton>().ToList())
                 {
                     TestEnv.Call(b, "OnClick", EventArgs.Empty);
                     Application.DoEvents();
@@ -33,10 +31,10 @@ namespace SolsaTec.Tests
                 }
                 Assert.Equal(new[] { "inicio", "otimizar", "jogos", "meupc", "historico", "config" }, pages.Keys.ToArray());
                 f.Navigate("limpeza");
-                Assert.True(All(f).OfType<NavButton>().Single(b => b.Selected).Key == "otimizar");
+                Assert.True(TestEnv.All(f).OfType<NavButton>().Single(b => b.Selected).Key == "otimizar");
 
                 f.Navigate("config");
-                var light = All(pages["config"]).OfType<ModernButton>().Single(b => b.Text == L.T("Claro"));
+                var light = TestEnv.All(pages["config"]).OfType<ModernButton>().Single(b => b.Text == L.T("Claro"));
                 light.PerformClick();
                 TestEnv.Pump(() => !Theme.Dark);
                 Application.DoEvents();
@@ -59,16 +57,16 @@ namespace SolsaTec.Tests
                 var f = new MainForm();
                 f.Show();
                 f.Navigate("config");
-                Label brand = All(f).OfType<Label>().Single(l => l.Text == L.T("solsaTec v") + MainForm.Version);
+                Label brand = TestEnv.All(f).OfType<Label>().Single(l => l.Text == L.T("solsaTec v") + MainForm.Version);
                 var answer = TestEnv.Answer(DialogResult.OK);
                 for (int i = 0; i < 7; i++) TestEnv.Call(brand, "OnClick", EventArgs.Empty);
                 Assert.Equal("1", Settings.Get("dev"));
                 var pages = TestEnv.Field<Dictionary<string, PageBase>>(f, "pages");
-                Assert.Contains(All(pages["config"]).OfType<ModernButton>(), b => b.Text == L.T("Capturar meu perfil NVIDIA"));
+                Assert.Contains(TestEnv.All(pages["config"]).OfType<ModernButton>(), b => b.Text == L.T("Capturar meu perfil NVIDIA"));
                 for (int i = 0; i < 7; i++) TestEnv.Call(brand, "OnClick", EventArgs.Empty);
                 answer.Stop();
                 Assert.Null(Settings.Get("dev"));
-                Assert.DoesNotContain(All(pages["config"]).OfType<ModernButton>(), b => b.Text == L.T("Capturar meu perfil NVIDIA"));
+                Assert.DoesNotContain(TestEnv.All(pages["config"]).OfType<ModernButton>(), b => b.Text == L.T("Capturar meu perfil NVIDIA"));
                 f.Dispose();
             });
         }

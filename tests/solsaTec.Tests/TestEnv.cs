@@ -48,6 +48,9 @@ namespace SolsaTec.Tests
             return f;
         }
 
+        /// <summary>Every control under c, depth first.</summary>
+        public static System.Collections.Generic.IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
+
         public static string Stub(string file) { string p = Path.Combine(StubState, file); return File.Exists(p) ? File.ReadAllText(p) : ""; }
 
         public static void ResetStub(string name) { string p = Path.Combine(StubState, name); if (Directory.Exists(p)) Directory.Delete(p, true); else File.Delete(p); }
