@@ -141,7 +141,7 @@ namespace SolsaTec
                 case "HZ":
                     int r = Display.Apply(d[0], int.Parse(d[1]), int.Parse(d[2]), int.Parse(d[3]), int.Parse(d[4]), false);
                     return r == 0 ? null : L.T("O Windows recusou voltar à taxa anterior (código ") + r + ").";
-                case "HIBER": return Proc.Run(Paths.Sys("powercfg.exe"), "/h on", 30000).ExitCode == 0 ? null : L.T("O Windows não reativou a hibernação.");
+                case "HIBER": return Power.Cfg("/h on").ExitCode == 0 ? null : L.T("O Windows não reativou a hibernação.");
                 case "SCHTASK": AdvancedOpts.SetTasks(d, true); return null;
                 case "SCHTASKOFF": AdvancedOpts.SetTasks(d, false); return null;
                 case "USBSS": AdvancedOpts.SetUsbSuspend(int.Parse(data)); return null;
