@@ -106,7 +106,7 @@ namespace SolsaTec
                 // handle.
                 foreach (var p in Process.GetProcesses()) { pc++; p.Dispose(); }
                 proc.Add(pc);
-                var mem = NativeX.Memory();
+                var mem = Native.Memory();
                 // A zero total skips the RAM sample, which avoids dividing by zero.
                 if (mem.ullTotalPhys > 0)
                 {

@@ -12,7 +12,7 @@ namespace SolsaTec
             // SPI_GETMOUSE fills three ints: two thresholds and the acceleration flag; on failure
             // all stay zero, reading as acceleration off.
             var v = new int[3];
-            try { NativeX.SystemParametersInfo(SPI_GETMOUSE, 0, v, 0); }
+            try { Native.SystemParametersInfo(SPI_GETMOUSE, 0, v, 0); }
             catch { }
             return v;
         }
@@ -22,7 +22,7 @@ namespace SolsaTec
         /// </summary>
         public static bool AccelOn() => Current()[2] != 0;
 
-        public static void Apply(int[] v) => NativeX.SystemParametersInfo(SPI_SETMOUSE, 0, v, SPIF_UPDATEINIFILE | SPIF_SENDCHANGE);
+        public static void Apply(int[] v) => Native.SystemParametersInfo(SPI_SETMOUSE, 0, v, SPIF_UPDATEINIFILE | SPIF_SENDCHANGE);
 
         public static void SetAccel(bool on)
         {

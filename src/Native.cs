@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace SolsaTec
 {
-    // Chamadas ao Windows: monitores (user32), Lixeira (shell32) e janela escura (dwmapi/uxtheme).
+    // Chamadas ao Windows: monitores e mouse (user32), memória (kernel32), Lixeira (shell32) e janela escura (dwmapi/uxtheme).
     // Os auxiliares engolem a falha onde essas DLLs não existem.
     internal static class Native
     {
@@ -102,10 +102,7 @@ namespace SolsaTec
             };
             Application.Idle += idle;
         }
-    }
 
-    internal static class NativeX
-    {
         [StructLayout(LayoutKind.Sequential)]
         public struct MEMORYSTATUSEX
         {

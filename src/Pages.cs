@@ -414,10 +414,10 @@ namespace SolsaTec
             if (topIndex > 0 && topIndex < list.Items.Count) try { list.TopItem = list.Items[topIndex]; } catch { }
             list.FitLastColumn();
 
-            NativeX.MEMORYSTATUSEX mem = NativeX.Memory();
+            Native.MEMORYSTATUSEX mem = Native.Memory();
             // Capped at 100 because the sampled per-group values can add up to more than that.
             double totalCpu = Math.Min(100, groups.Sum(g => g.Cpu));
-            // A zero total from NativeX.Memory shows as "?" rather than a bogus reading.
+            // A zero total from Native.Memory shows as "?" rather than a bogus reading.
             summary.Text = L.T("CPU total: ") + totalCpu.ToString("0", Fmt.Br) + L.T("%  ·  RAM em uso: ") + (mem.ullTotalPhys > 0 ? Fmt.Size((long)(mem.ullTotalPhys - mem.ullAvailPhys)) + L.T(" de ") + Fmt.Size((long)mem.ullTotalPhys) + " (" + mem.dwMemoryLoad + "%)" : "?");
             UpdateButtons();
             sampling = false;

@@ -78,7 +78,7 @@ namespace SolsaTec
             var bt = BootTimes.Read(1);
             // Milliseconds are rounded to whole seconds, so 23600 ms becomes 24.
             if (bt.Count > 0) s.BootSec = (int)Math.Round(bt[0].Ms / 1000.0);
-            var m = SolsaTec.NativeX.Memory();
+            var m = Native.Memory();
             // Used RAM is total minus available physical memory, converted from bytes to GiB with
             // three divisions by 1024.
             s.RamUsedGB = (m.ullTotalPhys - m.ullAvailPhys) / 1024.0 / 1024 / 1024;
