@@ -29,7 +29,7 @@ namespace SolsaTec
             HeaderActions.Controls.Add(reloadBtn);
             HeaderActions.Controls.Add(removeBtn);
             suggestBtn.Click += (s, e) => { foreach (KeyValuePair<AppxApp, CheckBox> kv in checks) kv.Value.Checked = kv.Key.Suggested; };
-            reloadBtn.Click += (s, e) => Load2();
+            reloadBtn.Click += (s, e) => LoadApps();
             removeBtn.Click += (s, e) => Remove();
         }
 
@@ -37,9 +37,9 @@ namespace SolsaTec
         /// Loads only on the first visit. Reloads after that come from "Atualizar" or from
         /// finishing a removal.
         /// </summary>
-        public override void OnPageShown() { if (!loaded) Load2(); }
+        public override void OnPageShown() { if (!loaded) LoadApps(); }
 
-        private async void Load2()
+        private async void LoadApps()
         {
             if (loading) return;
             loading = true;
@@ -103,7 +103,7 @@ namespace SolsaTec
             DialogResult r = MessageBox.Show(FindForm(), L.T("Remover estes ") + sel.Count + L.T(" apps?\n\n") + string.Join("\n", sel.Select(a => "• " + a.Friendly)) + L.T("\n\nEles podem ser reinstalados depois pela Microsoft Store."),
                 "solsaTec", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             if (r != DialogResult.Yes) return;
-            // The remove and reload buttons are not re-enabled here. Load2 re-enables them after
+            // The remove and reload buttons are not re-enabled here. LoadApps re-enables them after
             // the list has been reloaded, since the removed apps must leave the list first.
             removeBtn.Enabled = reloadBtn.Enabled = false;
             int ok = 0;
@@ -117,7 +117,7 @@ namespace SolsaTec
             removeBtn.Text = L.T("Remover selecionados");
             MessageBox.Show(FindForm(), ok + L.T(" app(s) removido(s).") + (failed.Count > 0 ? L.T("\n\nNão foi possível remover: ") + string.Join(", ", failed) : ""), "solsaTec");
             // The reload rebuilds the checkbox map and clears every selection.
-            Load2();
+            LoadApps();
         }
     }
 }

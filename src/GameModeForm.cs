@@ -25,24 +25,24 @@ namespace SolsaTec
         public GameModeForm(bool isLaptop)
             : base(L.T("Modo Jogo"), L.T("Escolha o que acontece quando o Modo Jogo liga. Ao desligar, tudo volta como estava."), Theme.S(820))
         {
-            // Not read again in the shown code; the constructor uses isLaptop directly to decide
+            // Not read again; the constructor uses isLaptop directly to decide
             // whether the plan row exists.
             laptop = isLaptop;
             // Layout: lista dos programas à esquerda, opções à direita
-            int gap = Theme.S(24), optW = Theme.S(330);
-            int optX = Pad + optW + gap;
+            int gap = Theme.S(24), listW = Theme.S(330);
+            int optX = Pad + listW + gap;
             // The options column takes whatever width is left after the list column and the gap.
-            int optW2 = Width - 2 * Pad - optW - gap;
+            int optW = Width - 2 * Pad - listW - gap;
             int top = Theme.S(4);
-            Label l2 = new Label { Text = L.T("Fechar ao ativar").ToUpperInvariant(), Font = Theme.Small, ForeColor = Theme.Muted, AutoSize = false, BackColor = Theme.Card, Bounds = new Rectangle(Pad, top, optW, Theme.S(22)) };
-            Label hint = new Label { Text = L.T("Launchers, atualizadores, apps de RGB, navegador... Programas do Windows nunca aparecem aqui. Trabalho não salvo nesses programas será perdido."), Font = Theme.Small, ForeColor = Theme.Muted, AutoSize = false, BackColor = Theme.Card, Bounds = new Rectangle(Pad, top + Theme.S(26), optW, Theme.S(48)) };
-            DBPanel frame = new DBPanel { Bounds = new Rectangle(Pad, top + Theme.S(80), optW, Theme.S(330)), BackColor = Theme.Card };
+            Label closeLbl = new Label { Text = L.T("Fechar ao ativar").ToUpperInvariant(), Font = Theme.Small, ForeColor = Theme.Muted, AutoSize = false, BackColor = Theme.Card, Bounds = new Rectangle(Pad, top, listW, Theme.S(22)) };
+            Label hint = new Label { Text = L.T("Launchers, atualizadores, apps de RGB, navegador... Programas do Windows nunca aparecem aqui. Trabalho não salvo nesses programas será perdido."), Font = Theme.Small, ForeColor = Theme.Muted, AutoSize = false, BackColor = Theme.Card, Bounds = new Rectangle(Pad, top + Theme.S(26), listW, Theme.S(48)) };
+            DBPanel frame = new DBPanel { Bounds = new Rectangle(Pad, top + Theme.S(80), listW, Theme.S(330)), BackColor = Theme.Card };
             list = new CheckedListBox
             {
                 BackColor = Theme.Bg, ForeColor = Theme.Text, BorderStyle = BorderStyle.None,
                 CheckOnClick = true, IntegralHeight = false, Font = Theme.Body
             };
-            list.SetBounds(Theme.S(10), Theme.S(8), optW - Theme.S(20), Theme.S(330) - Theme.S(16));
+            list.SetBounds(Theme.S(10), Theme.S(8), listW - Theme.S(20), Theme.S(330) - Theme.S(16));
             frame.Controls.Add(list);
             // The frame paints its own rounded, bordered background; the list inside it has no
             // border of its own.
@@ -54,35 +54,35 @@ namespace SolsaTec
                 using (System.Drawing.Drawing2D.GraphicsPath gp = NavButton.Round(new Rectangle(0, 0, frame.Width - 1, frame.Height - 1), Theme.S(10)))
                 { e.Graphics.FillPath(b, gp); e.Graphics.DrawPath(p, gp); }
             };
-            countLbl = new Label { Font = Theme.Small, ForeColor = Theme.Muted, AutoSize = false, BackColor = Theme.Card, Bounds = new Rectangle(Pad, top + Theme.S(418), optW, Theme.S(20)) };
-            Body.Controls.AddRange(new Control[] { l2, hint, frame, countLbl });
+            countLbl = new Label { Font = Theme.Small, ForeColor = Theme.Muted, AutoSize = false, BackColor = Theme.Card, Bounds = new Rectangle(Pad, top + Theme.S(418), listW, Theme.S(20)) };
+            Body.Controls.AddRange(new Control[] { closeLbl, hint, frame, countLbl });
 
-            OptionGroup og = new OptionGroup(L.T("Durante o jogo"));
-            reopen = og.Add(L.T("Reabrir os programas ao sair"),
+            OptionGroup playGroup = new OptionGroup(L.T("Durante o jogo"));
+            reopen = playGroup.Add(L.T("Reabrir os programas ao sair"),
                 L.T("O que foi fechado abre de novo quando o Modo Jogo desliga."),
                 GameBoost.Reopen);
             // On a laptop the power plan row is never created, so plan stays null and every later
             // use checks for that.
-            plan = isLaptop ? null : og.Add(L.T("Plano Desempenho máximo"),
+            plan = isLaptop ? null : playGroup.Add(L.T("Plano Desempenho máximo"),
                 L.T("O processador fica sem as pausas de economia enquanto você joga."),
                 GameBoost.UsePlan);
-            balance = og.Add(L.T("Segundo plano com prioridade mais baixa"),
+            balance = playGroup.Add(L.T("Segundo plano com prioridade mais baixa"),
                 L.T("Navegador e atualizadores ficam atrás do jogo. Discord, OBS, Spotify e anticheats não mudam."),
                 GameBoost.Balance);
-            og.SetBounds(optX, top, optW2, og.Measure(optW2));
-            OptionGroup og2 = new OptionGroup(L.T("Automático"));
-            auto = og2.Add(L.T("Ativar sozinho ao abrir um jogo"),
+            playGroup.SetBounds(optX, top, optW, playGroup.Measure(optW));
+            OptionGroup autoGroup = new OptionGroup(L.T("Automático"));
+            auto = autoGroup.Add(L.T("Ativar sozinho ao abrir um jogo"),
                 L.T("Liga quando um jogo da aba Jogos abre e desliga quando ele fecha."),
                 GameBoost.Auto);
             autoStartOn = Settings.Get("autostart_path") != null;
-            startup = og2.Add(L.T("Iniciar com o Windows (minimizado)"),
+            startup = autoGroup.Add(L.T("Iniciar com o Windows (minimizado)"),
                 L.T("Fica na bandeja, perto do relógio, gastando quase nada. Necessário para o modo automático funcionar desde o início."),
                 autoStartOn);
-            og2.SetBounds(optX, og.Bottom + Theme.S(16), optW2, og2.Measure(optW2));
-            Body.Controls.Add(og); Body.Controls.Add(og2);
+            autoGroup.SetBounds(optX, playGroup.Bottom + Theme.S(16), optW, autoGroup.Measure(optW));
+            Body.Controls.Add(playGroup); Body.Controls.Add(autoGroup);
             // The dialog is sized to the taller of the two columns: the list column ends near
-            // S(446), the options column at og2.Bottom.
-            FitHeight(Math.Max(top + Theme.S(446), og2.Bottom + Theme.S(16)));
+            // S(446), the options column at autoGroup.Bottom.
+            FitHeight(Math.Max(top + Theme.S(446), autoGroup.Bottom + Theme.S(16)));
 
             // DialogResult.None keeps the button from closing the form by itself, so the click
             // handler can save first and then close.

@@ -396,17 +396,17 @@ namespace SolsaTec {
                 AddRow(L.T("Ainda não há comparação"),
                     L.T("Ao otimizar, o solsaTec mede o PC parado antes e depois (processos, RAM, CPU em repouso e tempo de boot) e mostra aqui o ganho real."),
                     Theme.Info);
-                var grid0 = new TileGrid();
+                var grid = new TileGrid();
                 var b = boots.Count > 0 ? boots[boots.Count - 1] : null;
                 int processCount = 0;
                 // Process listing can throw; a count of 0 is then shown as "—".
                 try { processCount = Process.GetProcesses().Length; } catch { }
-                grid0.Controls.Add(new MetricTile(L.T("Processos agora"), processCount > 0 ? processCount.ToString() : "—", L.T("em execução"), Theme.Text));
-                grid0.Controls.Add(new MetricTile(L.T("RAM em uso agora"), current.RamUsedGB.ToString("0.0", Fmt.Br) + " GB", L.T("neste momento"), Theme.Text));
-                grid0.Controls.Add(new MetricTile(L.T("Último boot"), b != null ? Math.Round(b.Ms / 1000.0) + " s" : "—",
+                grid.Controls.Add(new MetricTile(L.T("Processos agora"), processCount > 0 ? processCount.ToString() : "—", L.T("em execução"), Theme.Text));
+                grid.Controls.Add(new MetricTile(L.T("RAM em uso agora"), current.RamUsedGB.ToString("0.0", Fmt.Br) + " GB", L.T("neste momento"), Theme.Text));
+                grid.Controls.Add(new MetricTile(L.T("Último boot"), b != null ? Math.Round(b.Ms / 1000.0) + " s" : "—",
                     b != null ? L.T("registrado pelo Windows") : L.T("sem registro do Windows"), Theme.Text));
-                grid0.Controls.Add(new MetricTile(L.T("Espaço livre"), Fmt.Size(current.FreeBytes), L.T("na unidade do Windows"), Theme.Text));
-                Stack.Controls.Add(grid0);
+                grid.Controls.Add(new MetricTile(L.T("Espaço livre"), Fmt.Size(current.FreeBytes), L.T("na unidade do Windows"), Theme.Text));
+                Stack.Controls.Add(grid);
                 return;
             }
             var rows = Comparison.Build(mBefore, after, bootAfter);

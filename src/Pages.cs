@@ -137,10 +137,10 @@ namespace SolsaTec
             // Free-space gain catches what per-category counts miss, and the per-category sum
             // covers space another process used meanwhile; taking the larger of the two means the
             // report never drops below either figure.
-            long measured2 = Cleaner.FreeSpace() - freeBefore;
+            long gained = Cleaner.FreeSpace() - freeBefore;
             // Example: categories report 300 MB but the drive gained 420 MB, so 420 MB is shown.
             // If the drive gained less, the 300 MB total stands.
-            long done = Math.Max(freed, measured2);
+            long done = Math.Max(freed, gained);
             History.AddInfo(L.T("Limpeza"), L.T("Limpeza concluída: ") + Fmt.Size(done) + L.T(" liberados (") + string.Join("; ", parts) + ")");
             busy = false;
             // Clearing the flag and measuring again refreshes the sizes after cleaning. Measure is
@@ -322,7 +322,7 @@ namespace SolsaTec
             Body.Controls.Add(BottomBar(killBtn, openBtn, pauseBtn, summary));
 
             timer = new Timer { Interval = 2000 };
-            timer.Tick += (s, e) => Refresh2();
+            timer.Tick += (s, e) => RefreshList();
             // The timer runs only while the page is visible and not paused, so the hidden page
             // does no sampling.
             this.VisibleChanged += (s, e) => { if (this.Visible && !paused) timer.Start(); else timer.Stop(); };
@@ -334,7 +334,7 @@ namespace SolsaTec
             {
                 paused = !paused;
                 pauseBtn.Text = paused ? L.T("Retomar atualização") : L.T("Pausar atualização");
-                if (paused) timer.Stop(); else { timer.Start(); Refresh2(); }
+                if (paused) timer.Stop(); else { timer.Start(); RefreshList(); }
             };
             UpdateButtons();
         }
@@ -357,7 +357,7 @@ namespace SolsaTec
                     catch { }
                 });
             }
-            Refresh2();
+            RefreshList();
             if (!paused) timer.Start();
         }
 
@@ -374,7 +374,7 @@ namespace SolsaTec
             openBtn.Enabled = g != null && File.Exists(g.Path);
         }
 
-        private async void Refresh2()
+        private async void RefreshList()
         {
             // Guards against overlapping samples when a Sample call takes longer than the 2-second
             // tick or when it is called by hand.
@@ -432,7 +432,7 @@ namespace SolsaTec
             // g.Pids.Count.
             int done = ProcessMonitor.Kill(g);
             History.AddInfo(L.T("Processos"), L.T("Finalizou ") + g.Name + " (" + done + L.T(" processo(s))"));
-            Refresh2();
+            RefreshList();
         }
     }
 }

@@ -187,8 +187,8 @@ namespace SolsaTec
             usage.Text = s.Util > 0 ? System.Math.Round(s.Util).ToString("0", Fmt.Br) + "%" : "—";
 
             // Effective speed example: base 3000 MHz at Perf 85 gives 2550 MHz.
-            int base2 = (int)System.Math.Round(baseMhz * s.Perf / 100.0);
-            mhz.Text = s.Perf > 0 ? base2.ToString("N0", Fmt.Br) + " MHz" : "—";
+            int effectiveMhz = (int)System.Math.Round(baseMhz * s.Perf / 100.0);
+            mhz.Text = s.Perf > 0 ? effectiveMhz.ToString("N0", Fmt.Br) + " MHz" : "—";
             // Shown as a warning when speed stays under 95% of base after the first 5 s, which
             // points to throttling.
             mhz.ForeColor = s.Perf > 0 && s.Elapsed > 5 && s.Perf < 95 ? Theme.Warn : Theme.Text;
@@ -213,7 +213,7 @@ namespace SolsaTec
             {
                 // Sem sensor: usa o anel para mostrar a frequência efetiva, deixando claro o que é.
                 ring.Set(System.Math.Min(1f, s.Perf / 130f),
-                         s.Perf > 0 ? base2.ToString("N0", Fmt.Br) : "—",
+                         s.Perf > 0 ? effectiveMhz.ToString("N0", Fmt.Br) : "—",
                          L.T("MHz"),
                          s.Perf > 0 && s.Elapsed > 5 && s.Perf < 95 ? Theme.Warn : Theme.Accent);
                 note.Text = L.T("Este PC não informa a temperatura do processador ao Windows. O círculo mostra a velocidade real, que cai quando ele esquenta demais.");
