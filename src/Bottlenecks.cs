@@ -162,20 +162,17 @@ namespace SolsaTec
             // 4) ligado em 60 Hz com suporte a mais
             foreach (var m in hw.Displays.Where(x => x.CanGoHigher))
             {
-                // Local copy so each Action lambda captures its own display and not the shared
-                // loop variable.
-                var mm = m;
                 list.Add(new Bottleneck {
-                    Id = "hz_" + mm.Index,
+                    Id = "hz_" + m.Index,
                     Sev = Severity.Problem,
-                    Title = L.F("{0} está em {1} Hz, mas suporta {2} Hz", mm.Label, mm.Hz, mm.MaxHz),
+                    Title = L.F("{0} está em {1} Hz, mas suporta {2} Hz", m.Label, m.Hz, m.MaxHz),
                     What = L.T("O Windows está usando uma taxa de atualização menor do que a do seu monitor."),
-                    Cost = L.F("Você só enxerga {0} quadros por segundo, mesmo que o jogo rode a mais. A imagem e o mouse ficam bem menos fluidos.", mm.Hz),
+                    Cost = L.F("Você só enxerga {0} quadros por segundo, mesmo que o jogo rode a mais. A imagem e o mouse ficam bem menos fluidos.", m.Hz),
                     Steps = new[] {
-                        L.F("Clique em \"Usar {0} Hz\" abaixo. O solsaTec testa e volta sozinho se você não confirmar em 15 segundos.", mm.MaxHz),
+                        L.F("Clique em \"Usar {0} Hz\" abaixo. O solsaTec testa e volta sozinho se você não confirmar em 15 segundos.", m.MaxHz),
                         L.T("Se a opção não aparecer no monitor certo, troque o cabo por um DisplayPort ou HDMI 2.0 ou mais novo.") },
-                    ActionText = L.F("Usar {0} Hz", mm.MaxHz),
-                    Action = owner => RefreshRateFix.Run(owner, mm) });
+                    ActionText = L.F("Usar {0} Hz", m.MaxHz),
+                    Action = owner => RefreshRateFix.Run(owner, m) });
             }
 
             // 5) memória rodando abaixo da velocidade do pente (XMP/EXPO desligado)

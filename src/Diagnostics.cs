@@ -151,8 +151,7 @@ namespace SolsaTec
         {
             foreach (GpuInfo g in hw.Gpus)
             {
-                GpuInfo g0 = g;
-                var site = g.DriverUrl == null ? new FindingAction[0] : new[] { A(L.T("Site oficial"), false, o => { Proc.Open(g0.DriverUrl); return true; }) };
+                var site = g.DriverUrl == null ? new FindingAction[0] : new[] { A(L.T("Site oficial"), false, o => { Proc.Open(g.DriverUrl); return true; }) };
                 if (g.NoDriver)
                     yield return F("gpu_nodriver", Severity.Problem, L.T("Driver de vídeo: ") + g.Name,
                         L.T("O Windows está usando o driver básico: sem aceleração 3D e com desempenho muito baixo. Instale o driver oficial."), site);

@@ -330,10 +330,7 @@ namespace SolsaTec {
                 }
                 foreach (var w in warnings) {
                     var btns = new List<Control>();
-                    foreach (FindingAction a0 in w.Actions) {
-                        // Copies the loop variable so each button's click runs its own action and
-                        // not the last one.
-                        FindingAction a = a0;
+                    foreach (FindingAction a in w.Actions) {
                         var b = Theme.Btn(a.Text);
                         b.Click += delegate { a.Run(FindForm()); };
                         btns.Add(b);

@@ -30,17 +30,14 @@ namespace SolsaTec
             // there is nothing to offer for it.
             foreach (var m in hw.Displays)
             {
-                // Copying to a local gives each delegate its own display rather than sharing the
-                // loop variable across closures.
-                var m0 = m;
-                if (m0.MaxHz <= 0) continue;
+                if (m.MaxHz <= 0) continue;
                 list.Add(new Opt
                 {
-                    Id = "monitor" + m0.Index, Profile = 0, Category = L.T("Desempenho"),
-                    Impact = Impact.Alto, Recommended = m0.CanGoHigher,
-                    Title = m0.CanGoHigher
-                        ? m0.Label + L.T(": usar ") + m0.MaxHz + L.T(" Hz (hoje ") + m0.Hz + L.T(" Hz)")
-                        : m0.Label + ": " + m0.Hz + L.T(" Hz (máximo)"),
+                    Id = "monitor" + m.Index, Profile = 0, Category = L.T("Desempenho"),
+                    Impact = Impact.Alto, Recommended = m.CanGoHigher,
+                    Title = m.CanGoHigher
+                        ? m.Label + L.T(": usar ") + m.MaxHz + L.T(" Hz (hoje ") + m.Hz + L.T(" Hz)")
+                        : m.Label + ": " + m.Hz + L.T(" Hz (máximo)"),
                     Desc = L.T("Imagem e mouse muito mais fluidos. Volta sozinho se você não confirmar em 15 s."),
                     Details = L.T("O Windows às vezes deixa monitores de 120/144/165 Hz rodando a 60 Hz. O solsaTec testa a taxa máxima que o monitor informa para a resolução atual e pede confirmação."),
                     IsOn = delegate
@@ -48,10 +45,10 @@ namespace SolsaTec
                         // The state is read again from the live display list, so a rate the user
                         // rejected or that rolled back counts as off. A display no longer found
                         // counts as on, so the row never asks for a device that has gone.
-                        var cur = Display.List().FirstOrDefault(x => x.Device == m0.Device);
+                        var cur = Display.List().FirstOrDefault(x => x.Device == m.Device);
                         return cur == null || !cur.CanGoHigher;
                     },
-                    TurnOn = delegate(IWin32Window o) { return RefreshRateFix.Run(o, m0); }
+                    TurnOn = delegate(IWin32Window o) { return RefreshRateFix.Run(o, m); }
                 });
             }
 
@@ -201,11 +198,9 @@ namespace SolsaTec
             });
 
             // ---------- Rede ----------
-            foreach (var a0 in c.Adapters)
+            foreach (var a in c.Adapters)
             {
-                // A local copy per adapter, for the same closure reason as the display loop. An
-                // adapter missing from c.NetPowerSaving gets no row.
-                var a = a0;
+                // An adapter missing from c.NetPowerSaving gets no row.
                 if (!c.NetPowerSaving.ContainsKey(a.Guid)) continue;
                 list.Add(new Opt
                 {
@@ -274,14 +269,13 @@ namespace SolsaTec
             AdvancedOpts.Add(list, c);
 
             // A limpeza não aparece no plano do Otimizar; aqui vira uma linha na lista.
-            if (c.CleanupBytes >= (long)300 * 1024 * 1024)
+            if (c.CleanupBytes >= 300 * 1024 * 1024)
             {
-                long x = c.CleanupBytes;
                 list.Add(new Opt
                 {
                     Id = "cleanup", Profile = 0, Category = L.T("Limpeza"), Impact = Impact.Medio, Recommended = true,
                     ShowInOptimize = false,
-                    Title = L.T("Limpar ") + Fmt.Size(x) + L.T(" de arquivos temporários"),
+                    Title = L.T("Limpar ") + Fmt.Size(c.CleanupBytes) + L.T(" de arquivos temporários"),
                     Desc = L.T("Temporários, cache de atualizações e relatórios de erro. Não toca nos seus arquivos."),
                     IsOn = delegate { return false; },
                     TurnOn = delegate(IWin32Window o)

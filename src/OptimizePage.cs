@@ -189,13 +189,10 @@ namespace SolsaTec
                 if (powerHere) AddPowerRow();
                 foreach (var o in rows)
                 {
-                    // Keeps the option in its own variable so each toggle callback updates its own
-                    // entry.
-                    var location = o;
                     AddOptRow(o, true, false, onMap[o], now => {
                         // Updates the cache in place without re-rendering, so the row keeps its
                         // position under the active filter.
-                        onMap[location] = now;
+                        onMap[o] = now;
                         count.Text = onMap.Count(kv => kv.Value) + L.T(" de ") + opts.Count + L.T(" ajustes ativos");
                     });
                 }

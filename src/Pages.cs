@@ -72,11 +72,10 @@ namespace SolsaTec
 
             foreach (CleanupCategory c in cats)
             {
-                CleanupCategory local = c;
                 // Each category is measured off the UI thread, one at a time. A throwing Measure
                 // becomes -1, which shows as a dash and is left out of the summary total because
                 // it only adds sizes above zero.
-                long sz = await Task.Run(() => { try { return local.Measure(); } catch { return -1L; } });
+                long sz = await Task.Run(() => { try { return c.Measure(); } catch { return -1L; } });
                 c.Size = sz;
                 sizes[c.Key].Text = sz < 0 ? "—" : Fmt.Size(sz);
             }
@@ -117,22 +116,21 @@ namespace SolsaTec
             List<string> parts = new List<string>();
             foreach (CleanupCategory c in sel)
             {
-                CleanupCategory local = c;
-                summary.Title = L.T("Limpando: ") + local.Name + "...";
+                summary.Title = L.T("Limpando: ") + c.Name + "...";
                 summary.Detail = L.T("Não feche o solsaTec.");
                 // Windows Update data is skipped while the service is busy; it is reported as
                 // ignored, adds nothing to the freed total and never reaches Execute.
-                if (local.Key == "wu" && Cleaner.WindowsUpdateBusy())
+                if (c.Key == "wu" && Cleaner.WindowsUpdateBusy())
                 {
-                    sizes[local.Key].Text = L.T("ignorado");
-                    parts.Add(local.Name + L.T(": ignorado (Windows instalando atualizações)"));
+                    sizes[c.Key].Text = L.T("ignorado");
+                    parts.Add(c.Name + L.T(": ignorado (Windows instalando atualizações)"));
                     continue;
                 }
                 // A failing category is logged and counted as 0 bytes freed so the rest of the
                 // selection still runs.
-                long f = await Task.Run(() => { try { return local.Execute(); } catch (Exception ex) { Log.Write("Limpeza " + local.Key + ": " + ex.Message); return 0L; } });
+                long f = await Task.Run(() => { try { return c.Execute(); } catch (Exception ex) { Log.Write("Limpeza " + c.Key + ": " + ex.Message); return 0L; } });
                 freed += f;
-                parts.Add(local.Name + ": " + Fmt.Size(f));
+                parts.Add(c.Name + ": " + Fmt.Size(f));
             }
             // Free-space gain catches what per-category counts miss, and the per-category sum
             // covers space another process used meanwhile; taking the larger of the two means the
