@@ -243,7 +243,7 @@ namespace SolsaTec
 
             // Severity order puts Problem entries ahead of Warning ones; entries of equal severity
             // keep the order of the checks above.
-            return list.OrderByDescending(b => (int)b.Sev).ToList();
+            return list.OrderByDescending(b => b.Sev).ToList();
         }
 
         public static string Signature(List<Bottleneck> list)

@@ -449,7 +449,7 @@ namespace SolsaTec {
             Label target = measureRow != null && !measureRow.IsDisposed ? measureRow.DetailLbl : heroText;
             Measurement m;
             try {
-                m = await System.Threading.Tasks.Task.Run(delegate { return Meter.Take(6, Progress(target)); });
+                m = await System.Threading.Tasks.Task.Run(delegate { return Meter.Take(Meter.DefaultSamples, Progress(target)); });
             } catch (Exception ex) { Log.Write("Medicao: " + ex); busy = false; return; }
             // The new sample is filed as after-boot only when the PC rebooted since the "before"
             // measurement.
@@ -473,7 +473,7 @@ namespace SolsaTec {
             try {
                 // Mede o PC antes (em segundo plano, mostrando o progresso)
                 heroTitle.Text = L.T("1/3 · Medindo o PC antes");
-                Measurement before = await System.Threading.Tasks.Task.Run(delegate { return Meter.Take(6, Progress(heroText)); });
+                Measurement before = await System.Threading.Tasks.Task.Run(delegate { return Meter.Take(Meter.DefaultSamples, Progress(heroText)); });
 
                 heroTitle.Text = L.T("2/3 · Aplicando ") + chosen.Count + L.T(" ajustes");
                 var lines = new List<string>();
@@ -497,7 +497,7 @@ namespace SolsaTec {
                 // Fixed 5 second wait so services stopped by the tweaks have settled before the
                 // "after" samples.
                 await System.Threading.Tasks.Task.Delay(5000);   // deixa os serviços pararem
-                Measurement after = await System.Threading.Tasks.Task.Run(delegate { return Meter.Take(6, Progress(heroText)); });
+                Measurement after = await System.Threading.Tasks.Task.Run(delegate { return Meter.Take(Meter.DefaultSamples, Progress(heroText)); });
                 Settings.Set("m_before", before.Serialize());
                 Settings.Set("m_after", after.Serialize());
                 // Clearing the after-boot measurement ties the next reboot check to this new

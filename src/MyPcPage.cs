@@ -188,7 +188,7 @@ namespace SolsaTec
                 AddRow(L.T("Driver de chipset AMD: ") + (amdChipset ? L.T("instalado") : L.T("não encontrado")),
                     (x3d ? L.T("Essencial nos Ryzen X3D (otimizador do 3D V-Cache). ") : "") + L.T("Melhora o gerenciamento de energia e a distribuição entre os núcleos."),
                     amdChipset ? Theme.Accent : (x3d ? Theme.Bad : Theme.Warn),
-                    amdChipset ? new Control[0] : new Control[] { Link(L.T("Site da AMD"), () => Proc.Open("https://www.amd.com/en/support/download/drivers.html")) });
+                    amdChipset ? new Control[0] : new Control[] { Link(L.T("Site da AMD"), () => Proc.Open(Chipset.AmdUrl)) });
             }
             AddRow(L.T("Integridade de Memória (VBS): ") + (hvci == 1 ? L.T("ativada") : hvci == 0 ? L.T("desativada") : L.T("desconhecida")),
                 L.T("Protege o núcleo do Windows contra malware. Desligar pode dar de 5% a 10% de FPS em alguns jogos, mas reduz a proteção; a decisão é sua, na Segurança do Windows."),
@@ -365,7 +365,7 @@ namespace SolsaTec
             if (hw == null) return;
             // A failed Clipboard.SetText, for example when another process holds the clipboard, is
             // swallowed below with no message shown.
-            StringBuilder sb = new StringBuilder(L.T("solsaTec ") + "0.9.3" + L.T(" — relatório do PC\r\n\r\n"));
+            StringBuilder sb = new StringBuilder(L.T("solsaTec ") + MainForm.Version + L.T(" — relatório do PC\r\n\r\n"));
             foreach (string[] kv in hw.ReportLines()) sb.Append(kv[0].Trim()).Append(": ").Append(kv[1]).Append("\r\n");
             if (boots != null && boots.Count > 0) sb.Append(L.T("Tempos de boot: ")).Append(string.Join(", ", boots.Select(b => Math.Round(b.Ms / 1000.0) + "s"))).Append("\r\n");
             sb.Append(L.T("Ligado há: ")).Append(FormatUptime(Uptime.Get())).Append("\r\n");

@@ -15,8 +15,8 @@ namespace SolsaTec
     internal static class NvidiaProfile
     {
         /// <summary>
-        /// NVAPI status codes; INCOMPATIBLE is -9, which Get and SetDword test as a literal and
-        /// Capture by name.
+        /// NVAPI status codes; on INCOMPATIBLE, Get, SetDword and Capture switch to the smaller
+        /// setting layout.
         /// </summary>
         const int OK = 0, END_ENUM = -7, NOT_FOUND = -160, INCOMPATIBLE = -9;
 
@@ -145,7 +145,7 @@ namespace SolsaTec
                     // NOT_FOUND means the profile holds no value for this id; callers treat null
                     // as not applied.
                     if (r == NOT_FOUND) return null;
-                    if (r == -9 && tries == 0) { size = 12320; curOff = 8220; continue; }
+                    if (r == INCOMPATIBLE && tries == 0) { size = 12320; curOff = 8220; continue; }
                     Check(r, "GetSetting");
                 }
                 finally { Marshal.FreeHGlobal(b); }
@@ -168,7 +168,7 @@ namespace SolsaTec
                     Marshal.WriteInt32(b, OffType, 0);
                     Marshal.WriteInt32(b, curOff, (int)value);
                     int r = Fn<D_SetSetting>(0x577DD202).Invoke(s, prof, b);        // SetSetting
-                    if (r == -9 && tries == 0) { size = 12320; curOff = 8220; continue; }
+                    if (r == INCOMPATIBLE && tries == 0) { size = 12320; curOff = 8220; continue; }
                     Check(r, "SetSetting 0x" + id.ToString("X8"));
                 }
                 finally { Marshal.FreeHGlobal(b); }

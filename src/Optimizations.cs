@@ -100,7 +100,7 @@ namespace SolsaTec
                     Desc = L.T("O processador responde mais rápido a picos de uso. Consumo um pouco maior."),
                     IsOn = delegate { string n; return Power.IsPerformance(Power.ActiveGuid(out n), n); },
                     TurnOn = delegate(IWin32Window o) { return Diagnostics.ApplyHighPerformance(o); },
-                    TurnOff = delegate(IWin32Window o) { return Diagnostics.ApplyPlan("381b4222-f694-41f0-9685-ff5bb260df2e", L.T("Equilibrado")); }
+                    TurnOff = delegate(IWin32Window o) { return Diagnostics.ApplyPlan(Power.Balanced, L.T("Equilibrado")); }
                 });
 
             // The row appears only when at least one NVIDIA GPU has a driver and the profile

@@ -255,7 +255,7 @@ namespace SolsaTec
             bool bal = !ult && !high;
             var bb = Theme.Btn(L.T("Equilibrado"), bal); var bh = Theme.Btn(L.T("Alto"), high); var bu = Theme.Btn(L.T("Máximo"), ult);
             // Clicking the plan that is already active does nothing.
-            bb.Click += (s, e) => { if (!bal && Guarded(() => Diagnostics.ApplyPlan("381b4222-f694-41f0-9685-ff5bb260df2e", L.T("Equilibrado")))) Build(false); };
+            bb.Click += (s, e) => { if (!bal && Guarded(() => Diagnostics.ApplyPlan(Power.Balanced, L.T("Equilibrado")))) Build(false); };
             bh.Click += (s, e) => { if (!high && Guarded(() => Diagnostics.ApplyHighPerformance(FindForm()))) Build(false); };
             bu.Click += (s, e) => { if (!ult && Guarded(() => Diagnostics.ApplyUltimate(FindForm()))) Build(false); };
             var row = new InfoRow(L.T("Plano de energia"), L.T("Alto: o processador responde mais rápido a picos de uso. Máximo (Desempenho máximo): também remove as pausas de economia; 1–3% a mais nos FPS mínimos e mais consumo parado."), (ult || high) ? Theme.Accent : Theme.Border);

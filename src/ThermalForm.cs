@@ -98,7 +98,7 @@ namespace SolsaTec
 
             this.timeLbl = new System.Windows.Forms.Label
             {
-                Text = L.F("{0} s restantes", 20),
+                Text = L.F("{0} s restantes", ThermalTest.Seconds),
                 Font = Theme.Small,
                 ForeColor = Theme.Muted,
                 AutoSize = false,
@@ -195,9 +195,9 @@ namespace SolsaTec
 
             // The count is rounded up so it shows 20 at start and reaches 0 only at the end.
             // Example: 20 - 14.2 = 5.8, shown as 6.
-            int remain = System.Math.Max(0, (int)System.Math.Ceiling(20.0 - s.Elapsed));
+            int remain = System.Math.Max(0, (int)System.Math.Ceiling(ThermalTest.Seconds - s.Elapsed));
             timeLbl.Text = remain == 1 ? L.T("1 s restante") : L.F("{0} s restantes", remain);
-            bar.Value = (float)(s.Elapsed / 20.0);
+            bar.Value = (float)(s.Elapsed / ThermalTest.Seconds);
 
             if (s.TempC.HasValue)
             {
