@@ -143,7 +143,7 @@ namespace SolsaTec
             }
 
             // 3) Ryzen X3D sem o Game Bar
-            if (System.Text.RegularExpressions.Regex.IsMatch(hw.Cpu ?? "", @"(7900|7950|9900|9950)X3D", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
+            if (Regex.IsMatch(hw.Cpu ?? "", @"(7900|7950|9900|9950)X3D", RegexOptions.IgnoreCase)
                 && !GameBarInstalled())
             {
                 list.Add(new Bottleneck {

@@ -1,3 +1,10 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.ServiceProcess;
+
 namespace SolsaTec
 {
     /// <summary>
@@ -12,8 +19,8 @@ namespace SolsaTec
         public string Name;
         public string Description;
         public bool DefaultOn;
-        public System.Func<long> Measure;
-        public System.Func<long> Execute;
+        public Func<long> Measure;
+        public Func<long> Execute;
         /// <summary>
         /// -1 means not measured yet. RecycleSize also returns -1 when the query fails.
         /// </summary>
@@ -25,83 +32,83 @@ namespace SolsaTec
         // A pasta TEMP guarda trabalho deixado por instaladores no meio de uma
         // execução. Arquivos modificados nas últimas 24 h são mantidos para
         // não apagar o que ainda pode estar em uso.
-        private static readonly System.TimeSpan TempAge = System.TimeSpan.FromHours(24);
+        private static readonly TimeSpan TempAge = TimeSpan.FromHours(24);
 
         /// <summary>
         /// Read on each access rather than cached. Every cleanup path is built from this.
         /// </summary>
-        private static string Win { get { return System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows); } }
-        private static string ProgramData { get { return System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData); } }
+        private static string Win { get { return Environment.GetFolderPath(Environment.SpecialFolder.Windows); } }
+        private static string ProgramData { get { return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData); } }
 
-        public static System.Collections.Generic.List<CleanupCategory> Categories()
+        public static List<CleanupCategory> Categories()
         {
-            string userTemp = System.IO.Path.GetTempPath();
-            string winTemp = System.IO.Path.Combine(Win, "Temp");
-            string wuCache = System.IO.Path.Combine(Win, @"SoftwareDistribution\Download");
-            string doCache = System.IO.Path.Combine(Win, @"ServiceProfiles\NetworkService\AppData\Local\Microsoft\Windows\DeliveryOptimization\Cache");
+            string userTemp = Path.GetTempPath();
+            string winTemp = Path.Combine(Win, "Temp");
+            string wuCache = Path.Combine(Win, @"SoftwareDistribution\Download");
+            string doCache = Path.Combine(Win, @"ServiceProfiles\NetworkService\AppData\Local\Microsoft\Windows\DeliveryOptimization\Cache");
             string[] wer = {
-                System.IO.Path.Combine(ProgramData, @"Microsoft\Windows\WER\ReportArchive"),
-                System.IO.Path.Combine(ProgramData, @"Microsoft\Windows\WER\ReportQueue"),
-                System.IO.Path.Combine(ProgramData, @"Microsoft\Windows\WER\Temp")
+                Path.Combine(ProgramData, @"Microsoft\Windows\WER\ReportArchive"),
+                Path.Combine(ProgramData, @"Microsoft\Windows\WER\ReportQueue"),
+                Path.Combine(ProgramData, @"Microsoft\Windows\WER\Temp")
             };
 
-            return new System.Collections.Generic.List<CleanupCategory>
+            return new List<CleanupCategory>
             {
                 new CleanupCategory {
                     Key = "usertemp", Name = L.T("Arquivos temporários do usuário"), DefaultOn = true,
                     Description = L.T("Sobras de instaladores e programas na pasta TEMP. Arquivos usados nas últimas 24 h são mantidos."),
-                    Measure = () => Walk(userTemp, System.DateTime.UtcNow - TempAge, false),
-                    Execute = () => Walk(userTemp, System.DateTime.UtcNow - TempAge, true)
+                    Measure = () => Walk(userTemp, DateTime.UtcNow - TempAge, false),
+                    Execute = () => Walk(userTemp, DateTime.UtcNow - TempAge, true)
                 },
                 new CleanupCategory {
                     Key = "wintemp", Name = L.T("Arquivos temporários do Windows"), DefaultOn = true,
                     Description = @"Pasta Windows\Temp. Arquivos usados nas últimas 24 h são mantidos.",
-                    Measure = () => Walk(winTemp, System.DateTime.UtcNow - TempAge, false),
-                    Execute = () => Walk(winTemp, System.DateTime.UtcNow - TempAge, true)
+                    Measure = () => Walk(winTemp, DateTime.UtcNow - TempAge, false),
+                    Execute = () => Walk(winTemp, DateTime.UtcNow - TempAge, true)
                 },
                 new CleanupCategory {
                     Key = "wu", Name = L.T("Cache de downloads do Windows Update"), DefaultOn = true,
                     Description = L.T("Instaladores de atualizações já baixadas. Se precisar, o Windows baixa de novo. Não remove atualizações instaladas."),
-                    Measure = () => Walk(wuCache, System.DateTime.MaxValue, false),
+                    Measure = () => Walk(wuCache, DateTime.MaxValue, false),
                     Execute = () => CleanWindowsUpdate(wuCache)
                 },
                 new CleanupCategory {
                     Key = "do", Name = L.T("Cache de Otimização de Entrega"), DefaultOn = true,
                     Description = L.T("Cópias de atualizações guardadas para compartilhar com outros PCs. Limpo pelo comando oficial do Windows."),
-                    Measure = () => Walk(doCache, System.DateTime.MaxValue, false),
-                    Execute = () => { long before = Walk(doCache, System.DateTime.MaxValue, false); Proc.PowerShell("Delete-DeliveryOptimizationCache -Force", 300000); return System.Math.Max(0, before - Walk(doCache, System.DateTime.MaxValue, false)); }
+                    Measure = () => Walk(doCache, DateTime.MaxValue, false),
+                    Execute = () => { long before = Walk(doCache, DateTime.MaxValue, false); Proc.PowerShell("Delete-DeliveryOptimizationCache -Force", 300000); return Math.Max(0, before - Walk(doCache, DateTime.MaxValue, false)); }
                 },
                 new CleanupCategory {
                     Key = "wer", Name = L.T("Relatórios de erro do Windows"), DefaultOn = true,
                     Description = L.T("Relatórios de travamentos antigos que o Windows já processou."),
-                    Measure = () => System.Linq.Enumerable.Sum(wer, p => Walk(p, System.DateTime.MaxValue, false)),
-                    Execute = () => System.Linq.Enumerable.Sum(wer, p => Walk(p, System.DateTime.MaxValue, true))
+                    Measure = () => wer.Sum(p => Walk(p, DateTime.MaxValue, false)),
+                    Execute = () => wer.Sum(p => Walk(p, DateTime.MaxValue, true))
                 },
                 new CleanupCategory {
                     Key = "shaders", Name = L.T("Cache de shaders (DirectX, NVIDIA, AMD)"), DefaultOn = false,
                     Description = L.T("Resolve travadinhas em jogos depois de atualizar o driver. O primeiro jogo depois fica alguns minutos recriando o cache."),
-                    Measure = () => System.Linq.Enumerable.Sum(ShaderDirs(), p => Walk(p, System.DateTime.MaxValue, false)),
-                    Execute = () => System.Linq.Enumerable.Sum(ShaderDirs(), p => Walk(p, System.DateTime.MaxValue, true))
+                    Measure = () => ShaderDirs().Sum(p => Walk(p, DateTime.MaxValue, false)),
+                    Execute = () => ShaderDirs().Sum(p => Walk(p, DateTime.MaxValue, true))
                 },
                 new CleanupCategory {
                     Key = "recycle", Name = L.T("Lixeira"), DefaultOn = false,
                     Description = L.T("Esvazia a Lixeira de todas as unidades. Desmarcado por padrão: confira antes se não há nada que você queira recuperar."),
                     Measure = RecycleSize,
-                    Execute = () => { long before = RecycleSize(); Native.SHEmptyRecycleBin(System.IntPtr.Zero, null, 7); return System.Math.Max(0, before - System.Math.Max(0, RecycleSize())); }
+                    Execute = () => { long before = RecycleSize(); Native.SHEmptyRecycleBin(IntPtr.Zero, null, 7); return Math.Max(0, before - Math.Max(0, RecycleSize())); }
                 }
             };
         }
 
         private static string[] ShaderDirs()
         {
-            string local = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
+            string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             return new[] {
-                System.IO.Path.Combine(local, "D3DSCache"),
-                System.IO.Path.Combine(local, @"NVIDIA\DXCache"),
-                System.IO.Path.Combine(local, @"NVIDIA\GLCache"),
-                System.IO.Path.Combine(local, @"AMD\DxCache"),
-                System.IO.Path.Combine(local, @"AMD\DxcCache"),
-                System.IO.Path.Combine(local, @"AMD\VkCache")
+                Path.Combine(local, "D3DSCache"),
+                Path.Combine(local, @"NVIDIA\DXCache"),
+                Path.Combine(local, @"NVIDIA\GLCache"),
+                Path.Combine(local, @"AMD\DxCache"),
+                Path.Combine(local, @"AMD\DxcCache"),
+                Path.Combine(local, @"AMD\VkCache")
             };
         }
 
@@ -111,7 +118,7 @@ namespace SolsaTec
             {
                 Native.SHQUERYRBINFO info = new Native.SHQUERYRBINFO();
                 // cbSize must be set to the structure size before the call.
-                info.cbSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Native.SHQUERYRBINFO));
+                info.cbSize = Marshal.SizeOf(typeof(Native.SHQUERYRBINFO));
                 // A nonzero HRESULT means failure, reported as -1, which is distinct from an empty
                 // bin at 0.
                 return Native.SHQueryRecycleBin(null, ref info) == 0 ? info.i64Size : -1;
@@ -123,9 +130,9 @@ namespace SolsaTec
         {
             try
             {
-                using (var sc = new System.ServiceProcess.ServiceController(name))
+                using (var sc = new ServiceController(name))
                 {
-                    return sc.Status == System.ServiceProcess.ServiceControllerStatus.Running;
+                    return sc.Status == ServiceControllerStatus.Running;
                 }
             }
             catch { return false; }
@@ -153,22 +160,22 @@ namespace SolsaTec
             bool wasRunning = false;
             try
             {
-                using (var sc = new System.ServiceProcess.ServiceController("wuauserv"))
+                using (var sc = new ServiceController("wuauserv"))
                 {
                     // Only a service that was running is stopped. The finally block restarts it
                     // under the same condition, even if the walk throws.
-                    wasRunning = sc.Status == System.ServiceProcess.ServiceControllerStatus.Running;
+                    wasRunning = sc.Status == ServiceControllerStatus.Running;
                     if (wasRunning)
                     {
                         sc.Stop();
                         // The wait is capped at 30 s. If it times out, it throws into the catch
                         // and the folder is not walked.
-                        sc.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, System.TimeSpan.FromSeconds(30));
+                        sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                     }
                 }
-                return Walk(folder, System.DateTime.MaxValue, true);
+                return Walk(folder, DateTime.MaxValue, true);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log.Write("Limpeza WU: " + ex.Message);
                 return 0;
@@ -181,7 +188,7 @@ namespace SolsaTec
                     {
                         // Start falha se o serviço já tiver sido reiniciado por
                         // outro caminho; engolir aqui preserva o resultado já alcançado.
-                        using (var sc = new System.ServiceProcess.ServiceController("wuauserv")) { sc.Start(); }
+                        using (var sc = new ServiceController("wuauserv")) { sc.Start(); }
                     }
                     catch { }
                 }
@@ -192,18 +199,18 @@ namespace SolsaTec
         /// Soma o tamanho de uma árvore e, se delete for true, apaga o mais
         /// rápido que der. Arquivos em uso ou protegidos são pulados em silêncio.
         /// </summary>
-        public static long Walk(string root, System.DateTime cutoffUtc, bool delete)
+        public static long Walk(string root, DateTime cutoffUtc, bool delete)
         {
             try
             {
-                if (string.IsNullOrEmpty(root) || !System.IO.Directory.Exists(root))
+                if (string.IsNullOrEmpty(root) || !Directory.Exists(root))
                 {
                     return 0;
                 }
-                var dir = new System.IO.DirectoryInfo(root);
+                var dir = new DirectoryInfo(root);
                 // A root that is itself a junction returns 0, so the walk never follows it onto
                 // another tree.
-                if ((dir.Attributes & System.IO.FileAttributes.ReparsePoint) != 0)
+                if ((dir.Attributes & FileAttributes.ReparsePoint) != 0)
                 {
                     return 0;   // junção: nunca desce nem apaga além dela
                 }
@@ -212,7 +219,7 @@ namespace SolsaTec
             catch { return 0; }
         }
 
-        private static long WalkDir(System.IO.DirectoryInfo dir, System.DateTime cutoffUtc, bool delete, int depth)
+        private static long WalkDir(DirectoryInfo dir, DateTime cutoffUtc, bool delete, int depth)
         {
             // The depth cap of 40 bounds recursion on very deep trees.
             if (depth > 40)
@@ -220,36 +227,36 @@ namespace SolsaTec
                 return 0;
             }
             long total = 0;
-            System.IO.FileSystemInfo[] entries;
+            FileSystemInfo[] entries;
             // An unreadable directory adds nothing and is not touched.
             try { entries = dir.GetFileSystemInfos(); } catch { return 0; }
 
-            foreach (System.IO.FileSystemInfo entry in entries)
+            foreach (FileSystemInfo entry in entries)
             {
                 try
                 {
                     // Reparse points inside the tree are skipped, neither followed nor deleted.
-                    if ((entry.Attributes & System.IO.FileAttributes.ReparsePoint) != 0)
+                    if ((entry.Attributes & FileAttributes.ReparsePoint) != 0)
                     {
                         continue;
                     }
-                    var sub = entry as System.IO.DirectoryInfo;
+                    var sub = entry as DirectoryInfo;
                     if (sub != null)
                     {
                         // The timestamp is read before recursing, because deleting children
                         // updates it. That keeps the age check based on the directory's prior
                         // state.
-                        System.DateTime subTime = sub.LastWriteTimeUtc;
+                        DateTime subTime = sub.LastWriteTimeUtc;
                         total += WalkDir(sub, cutoffUtc, delete, depth + 1);
                         if (delete && subTime < cutoffUtc)
                         {
                             // Only directories left empty are removed. Non-recursive Delete throws
                             // if anything remains, and the catch ignores that.
-                            try { if (!System.Linq.Enumerable.Any(sub.EnumerateFileSystemInfos())) { sub.Delete(false); } } catch { }
+                            try { if (!sub.EnumerateFileSystemInfos().Any()) { sub.Delete(false); } } catch { }
                         }
                         continue;
                     }
-                    var file = (System.IO.FileInfo)entry;
+                    var file = (FileInfo)entry;
                     // Files newer than the cutoff are left out of both the measured total and the
                     // deletion.
                     if (file.LastWriteTimeUtc > cutoffUtc)
@@ -284,7 +291,7 @@ namespace SolsaTec
         public static long FreeSpace()
         {
             // The drive is the one holding the system directory. On failure 0 is returned.
-            try { return new System.IO.DriveInfo(System.IO.Path.GetPathRoot(System.Environment.SystemDirectory)).AvailableFreeSpace; }
+            try { return new DriveInfo(Path.GetPathRoot(Environment.SystemDirectory)).AvailableFreeSpace; }
             catch { return 0; }
         }
     }

@@ -165,7 +165,7 @@ namespace SolsaTec
                 .OrderBy(b => b.When).FirstOrDefault();
         }
 
-        private static readonly System.Globalization.CultureInfo Br = Fmt.Br;
+        private static readonly CultureInfo Br = Fmt.Br;
 
         public static List<Row> Build(Measurement b, Measurement a, BootTimes.Entry bootAfter)
         {

@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Text;
 
 namespace SolsaTec
 {
@@ -50,7 +54,7 @@ namespace SolsaTec
                     if (fi.Exists && fi.Length > 2 * 1024 * 1024) fi.Delete();   // rotação simples
                     // The lock serialises writes from several threads. Any IO failure is
                     // swallowed, so logging never throws.
-                    File.AppendAllText(Paths.LogFile, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + msg + Environment.NewLine, System.Text.Encoding.UTF8);
+                    File.AppendAllText(Paths.LogFile, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + msg + Environment.NewLine, Encoding.UTF8);
                 }
             }
             catch { }
@@ -60,7 +64,7 @@ namespace SolsaTec
     // Preferências pequenas (tema, etc.), uma linha "chave=valor" por item.
     internal static class Settings
     {
-        private static System.Collections.Generic.Dictionary<string, string> data;
+        private static Dictionary<string, string> data;
 
         private static void Load()
         {
@@ -68,7 +72,7 @@ namespace SolsaTec
             // dictionary. A failed read leaves data null, so the next call reads again and no Set
             // rewrites the file from an empty dictionary.
             if (data != null) return;
-            data = new System.Collections.Generic.Dictionary<string, string>();
+            data = new Dictionary<string, string>();
             try
             {
                 if (File.Exists(Paths.SettingsFile))
@@ -96,18 +100,18 @@ namespace SolsaTec
             // errors are ignored, as is a Set while the file cannot be read.
             if (data == null) return;
             if (value == null) data.Remove(key); else data[key] = value;
-            try { File.WriteAllLines(Paths.SettingsFile, System.Linq.Enumerable.Select(data, kv => kv.Key + "=" + kv.Value)); }
+            try { File.WriteAllLines(Paths.SettingsFile, data.Select(kv => kv.Key + "=" + kv.Value)); }
             catch { }
         }
     }
 
     internal static class Fmt
     {
-        private static System.Globalization.CultureInfo br;
+        private static CultureInfo br;
         /// <summary>
         /// The culture is read from L.Culture on first use and then cached.
         /// </summary>
-        public static System.Globalization.CultureInfo Br { get { return br ?? (br = L.Culture); } }
+        public static CultureInfo Br { get { return br ?? (br = L.Culture); } }
 
         public static string Size(long bytes)
         {

@@ -40,11 +40,11 @@ namespace SolsaTec
                 Text = t.ToUpperInvariant(), Font = Theme.Small, ForeColor = Theme.Faint, AutoSize = false,
                 TextAlign = a, BackColor = Color.Transparent
             };
-            hNum = hd.Invoke("#", ContentAlignment.MiddleCenter);
-            hTitle = hd.Invoke(L.T("Ajuste"), ContentAlignment.MiddleLeft);
-            hArea = hd.Invoke(L.T("Área"), ContentAlignment.MiddleLeft);
-            hImpact = hd.Invoke(L.T("Impacto"), ContentAlignment.MiddleLeft);
-            hReboot = hd.Invoke(L.T("Reiniciar"), ContentAlignment.MiddleLeft);
+            hNum = hd("#", ContentAlignment.MiddleCenter);
+            hTitle = hd(L.T("Ajuste"), ContentAlignment.MiddleLeft);
+            hArea = hd(L.T("Área"), ContentAlignment.MiddleLeft);
+            hImpact = hd(L.T("Impacto"), ContentAlignment.MiddleLeft);
+            hReboot = hd(L.T("Reiniciar"), ContentAlignment.MiddleLeft);
             Controls.AddRange(new Control[] { hNum, hTitle, hArea, hImpact, hReboot });
 
             int n = 0;

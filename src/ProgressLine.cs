@@ -1,7 +1,12 @@
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Windows.Forms;
+
 namespace SolsaTec
 {
     /// <summary>Linha fina de progresso, cápsula inteira e animada.</summary>
-    internal class ProgressLine : System.Windows.Forms.Control, IAnimated
+    internal class ProgressLine : Control, IAnimated
     {
         private float value;
         private float shown;
@@ -11,14 +16,14 @@ namespace SolsaTec
             get { return value; }
             // Values outside 0..1 are clamped, so callers can pass elapsed/total without checking
             // it.
-            set { this.value = System.Math.Max(0f, System.Math.Min(1f, value)); }
+            set { this.value = Math.Max(0f, Math.Min(1f, value)); }
         }
 
         public ProgressLine()
         {
-            SetStyle(System.Windows.Forms.ControlStyles.UserPaint
-                | System.Windows.Forms.ControlStyles.AllPaintingInWmPaint
-                | System.Windows.Forms.ControlStyles.OptimizedDoubleBuffer, true);
+            SetStyle(ControlStyles.UserPaint
+                | ControlStyles.AllPaintingInWmPaint
+                | ControlStyles.OptimizedDoubleBuffer, true);
             Anim.Register(this);
         }
 
@@ -30,13 +35,13 @@ namespace SolsaTec
             }
         }
 
-        protected override void OnPaint(System.Windows.Forms.PaintEventArgs e)
+        protected override void OnPaint(PaintEventArgs e)
         {
-            System.Drawing.Graphics g = e.Graphics;
+            Graphics g = e.Graphics;
             g.Clear(Anim.Back(this));
-            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            using (var track = new System.Drawing.SolidBrush(Theme.CardAlt))
-            using (var p = NavButton.Round(new System.Drawing.Rectangle(0, 0, Width - 1, Height - 1), Height / 2))
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            using (var track = new SolidBrush(Theme.CardAlt))
+            using (var p = NavButton.Round(new Rectangle(0, 0, Width - 1, Height - 1), Height / 2))
             {
                 g.FillPath(track, p);
             }
@@ -46,8 +51,8 @@ namespace SolsaTec
             // capsule never becomes a malformed path.
             if (fw >= Height)
             {
-                using (var fill = new System.Drawing.SolidBrush(Theme.Accent))
-                using (var p = NavButton.Round(new System.Drawing.Rectangle(0, 0, fw - 1, Height - 1), Height / 2))
+                using (var fill = new SolidBrush(Theme.Accent))
+                using (var p = NavButton.Round(new Rectangle(0, 0, fw - 1, Height - 1), Height / 2))
                 {
                     g.FillPath(fill, p);
                 }

@@ -70,7 +70,7 @@ namespace SolsaTec
         public long FreeBytes;   // espaço livre na unidade do sistema
         public int Hz;           // maior taxa de atualização atual
 
-        static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+        static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
         public static Snapshot Take(Ctx c = null)
         {

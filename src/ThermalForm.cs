@@ -1,3 +1,10 @@
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
 namespace SolsaTec
 {
     /// <summary>
@@ -14,13 +21,13 @@ namespace SolsaTec
         /// effective speed.
         /// </summary>
         private readonly int baseMhz;
-        private readonly System.Threading.CancellationTokenSource cts = new System.Threading.CancellationTokenSource();
+        private readonly CancellationTokenSource cts = new CancellationTokenSource();
         private readonly RingGauge ring;
-        private readonly System.Windows.Forms.Label usage;
-        private readonly System.Windows.Forms.Label mhz;
-        private readonly System.Windows.Forms.Label mhzSub;
-        private readonly System.Windows.Forms.Label timeLbl;
-        private readonly System.Windows.Forms.Label note;
+        private readonly Label usage;
+        private readonly Label mhz;
+        private readonly Label mhzSub;
+        private readonly Label timeLbl;
+        private readonly Label note;
         private readonly ProgressLine bar;
         private readonly ModernButton stopBtn;
         private bool started;
@@ -36,15 +43,15 @@ namespace SolsaTec
         public ThermalForm(int baseMhzValue)
             : base(L.T("Teste de temperatura"), L.T("Processador a 100% por 20 segundos. Ventoinhas acelerando é normal."), Theme.S(600))
         {
-            this.baseMhz = baseMhzValue;
+            baseMhz = baseMhzValue;
             int x = Pad;
             int top = Theme.S(6);
 
-            this.ring = new RingGauge
+            ring = new RingGauge
             {
-                Bounds = new System.Drawing.Rectangle(x, top, Theme.S(210), Theme.S(210))
+                Bounds = new Rectangle(x, top, Theme.S(210), Theme.S(210))
             };
-            this.ring.Set(0f, "…", L.T("Temperatura"), Theme.Accent);
+            ring.Set(0f, "…", L.T("Temperatura"), Theme.Accent);
 
             // The right column starts 240 scaled pixels in, which leaves 30 px of gap after the
             // 210-px ring.
@@ -52,75 +59,75 @@ namespace SolsaTec
             // Same inset on both sides, so the column ends one Pad before the card edge.
             int rw = Width - rightX - x;
 
-            System.Func<string, int, System.Windows.Forms.Label> addLabel = (t, ty) =>
+            Func<string, int, Label> addLabel = (t, ty) =>
             {
-                var l = new System.Windows.Forms.Label
+                var l = new Label
                 {
                     Text = t.ToUpperInvariant(),
                     Font = Theme.Small,
                     ForeColor = Theme.Muted,
                     AutoSize = false,
                     BackColor = Theme.Card,
-                    Bounds = new System.Drawing.Rectangle(rightX, ty, rw, Theme.S(20))
+                    Bounds = new Rectangle(rightX, ty, rw, Theme.S(20))
                 };
-                this.Body.Controls.Add(l);
+                Body.Controls.Add(l);
                 return l;
             };
-            System.Func<int, System.Windows.Forms.Label> addValue = ty =>
+            Func<int, Label> addValue = ty =>
             {
-                var l = new System.Windows.Forms.Label
+                var l = new Label
                 {
                     Text = "—",
                     Font = Theme.Title,
                     ForeColor = Theme.Text,
                     AutoSize = false,
                     BackColor = Theme.Card,
-                    Bounds = new System.Drawing.Rectangle(rightX, ty, rw, Theme.S(40))
+                    Bounds = new Rectangle(rightX, ty, rw, Theme.S(40))
                 };
-                this.Body.Controls.Add(l);
+                Body.Controls.Add(l);
                 return l;
             };
 
             addLabel(L.T("Uso do processador"), top + Theme.S(4));
-            this.usage = addValue(top + Theme.S(24));
+            usage = addValue(top + Theme.S(24));
             addLabel(L.T("Velocidade"), top + Theme.S(76));
-            this.mhz = addValue(top + Theme.S(96));
-            this.mhzSub = new System.Windows.Forms.Label
+            mhz = addValue(top + Theme.S(96));
+            mhzSub = new Label
             {
                 Text = L.F("base {0} MHz", baseMhz),
                 Font = Theme.Small,
                 ForeColor = Theme.Muted,
                 AutoSize = false,
                 BackColor = Theme.Card,
-                Bounds = new System.Drawing.Rectangle(rightX, top + Theme.S(136), rw, Theme.S(20))
+                Bounds = new Rectangle(rightX, top + Theme.S(136), rw, Theme.S(20))
             };
-            Body.Controls.Add(this.mhzSub);
+            Body.Controls.Add(mhzSub);
 
-            this.timeLbl = new System.Windows.Forms.Label
+            timeLbl = new Label
             {
                 Text = L.F("{0} s restantes", ThermalTest.Seconds),
                 Font = Theme.Small,
                 ForeColor = Theme.Muted,
                 AutoSize = false,
                 BackColor = Theme.Card,
-                Bounds = new System.Drawing.Rectangle(rightX, top + Theme.S(168), rw, Theme.S(20))
+                Bounds = new Rectangle(rightX, top + Theme.S(168), rw, Theme.S(20))
             };
 
-            this.bar = new ProgressLine
+            bar = new ProgressLine
             {
-                Bounds = new System.Drawing.Rectangle(rightX, top + Theme.S(192), rw, Theme.S(6))
+                Bounds = new Rectangle(rightX, top + Theme.S(192), rw, Theme.S(6))
             };
 
-            this.note = new System.Windows.Forms.Label
+            note = new Label
             {
                 Font = Theme.Small,
                 ForeColor = Theme.Muted,
                 AutoSize = false,
                 BackColor = Theme.Card,
-                Bounds = new System.Drawing.Rectangle(x, top + Theme.S(226), Width - 2 * x, Theme.S(36))
+                Bounds = new Rectangle(x, top + Theme.S(226), Width - 2 * x, Theme.S(36))
             };
 
-            Body.Controls.AddRange(new System.Windows.Forms.Control[] { this.ring, this.timeLbl, this.bar, this.note });
+            Body.Controls.AddRange(new Control[] { ring, timeLbl, bar, note });
             // The card height is set from the lowest element: the note at 226 plus its 36-px
             // height, plus about 6 px of margin.
             FitHeight(top + Theme.S(268));
@@ -128,17 +135,17 @@ namespace SolsaTec
             FootNote.Text = L.T("Enter ou Esc param o teste na hora.");
             // DialogResult.None keeps the button from closing the form. Closing happens only when
             // the worker's continuation runs.
-            this.stopBtn = AddFootButton(L.T("Parar teste (Enter)"), true, System.Windows.Forms.DialogResult.None);
-            this.stopBtn.Click += delegate { Stop(); };
+            stopBtn = AddFootButton(L.T("Parar teste (Enter)"), true, DialogResult.None);
+            stopBtn.Click += delegate { Stop(); };
             // The handler on this line and ProcessCmdKey both cover Enter. Stop ignores repeat
             // calls, so a double call is harmless.
-            this.KeyDown += (s, e) =>
+            KeyDown += (s, e) =>
             {
-                if (e.KeyCode == System.Windows.Forms.Keys.Return) { e.Handled = true; Stop(); }
+                if (e.KeyCode == Keys.Return) { e.Handled = true; Stop(); }
             };
         }
 
-        protected override void OnShown(System.EventArgs e)
+        protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
             // OnShown can run again if the form is shown a second time. This flag makes the test
@@ -149,14 +156,14 @@ namespace SolsaTec
             }
             started = true;
 
-            System.Threading.CancellationToken token = cts.Token;
-            System.Threading.Tasks.Task.Run(() => ThermalTest.Run(
+            CancellationToken token = cts.Token;
+            Task.Run(() => ThermalTest.Run(
                     baseMhz,
                     s => {
                         // Samples arrive on the worker thread, so they are marshalled to the UI
                         // thread. BeginInvoke throws once the handle is gone, and the empty catch
                         // turns that into dropping the sample.
-                        try { BeginInvoke((System.Action)(() => Show(s))); }
+                        try { BeginInvoke((Action)(() => Show(s))); }
                         catch { }
                     },
                     token))
@@ -165,10 +172,10 @@ namespace SolsaTec
                     {
                         // Result, finished and Close run together on the UI thread. Setting
                         // finished before Close lets OnFormClosing allow this close.
-                        BeginInvoke((System.Action)(() => {
+                        BeginInvoke((Action)(() => {
                             Result = t.Exception == null ? t.Result : null;
                             finished = true;
-                            DialogResult = System.Windows.Forms.DialogResult.OK;
+                            DialogResult = DialogResult.OK;
                             Close();
                         }));
                     }
@@ -184,10 +191,10 @@ namespace SolsaTec
             {
                 return;
             }
-            usage.Text = s.Util > 0 ? System.Math.Round(s.Util).ToString("0", Fmt.Br) + "%" : "—";
+            usage.Text = s.Util > 0 ? Math.Round(s.Util).ToString("0", Fmt.Br) + "%" : "—";
 
             // Effective speed example: base 3000 MHz at Perf 85 gives 2550 MHz.
-            int effectiveMhz = (int)System.Math.Round(baseMhz * s.Perf / 100.0);
+            int effectiveMhz = (int)Math.Round(baseMhz * s.Perf / 100.0);
             mhz.Text = s.Perf > 0 ? effectiveMhz.ToString("N0", Fmt.Br) + " MHz" : "—";
             // Shown as a warning when speed stays under 95% of base after the first 5 s, which
             // points to throttling.
@@ -195,7 +202,7 @@ namespace SolsaTec
 
             // The count is rounded up so it shows 20 at start and reaches 0 only at the end.
             // Example: 20 - 14.2 = 5.8, shown as 6.
-            int remain = System.Math.Max(0, (int)System.Math.Ceiling(ThermalTest.Seconds - s.Elapsed));
+            int remain = Math.Max(0, (int)Math.Ceiling(ThermalTest.Seconds - s.Elapsed));
             timeLbl.Text = remain == 1 ? L.T("1 s restante") : L.F("{0} s restantes", remain);
             bar.Value = (float)(s.Elapsed / ThermalTest.Seconds);
 
@@ -205,14 +212,14 @@ namespace SolsaTec
                 double t = s.TempC.Value;
                 // Thresholds: 90 °C and above is Bad, 80 °C and above is Warn. 105 °C fills the
                 // ring.
-                System.Drawing.Color col = t >= 90 ? Theme.Bad : t >= 80 ? Theme.Warn : Theme.Accent;
+                Color col = t >= 90 ? Theme.Bad : t >= 80 ? Theme.Warn : Theme.Accent;
                 ring.Set((float)(t / 105.0), t.ToString("0", Fmt.Br) + "°C", L.T("Temperatura"), col);
                 note.Text = L.T("Temperatura lida do sensor do próprio Windows. Em alguns PCs ele mede a placa-mãe e não o processador.");
             }
             else if (!sawTemp)
             {
                 // Sem sensor: usa o anel para mostrar a frequência efetiva, deixando claro o que é.
-                ring.Set(System.Math.Min(1f, s.Perf / 130f),
+                ring.Set(Math.Min(1f, s.Perf / 130f),
                          s.Perf > 0 ? effectiveMhz.ToString("N0", Fmt.Br) : "—",
                          L.T("MHz"),
                          s.Perf > 0 && s.Elapsed > 5 && s.Perf < 95 ? Theme.Warn : Theme.Accent);
@@ -232,11 +239,11 @@ namespace SolsaTec
             stopBtn.Text = L.T("Parando...");
         }
 
-        protected override bool ProcessCmdKey(ref System.Windows.Forms.Message msg, System.Windows.Forms.Keys keyData)
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
             // Return and Escape are intercepted here so a focused child control or the default
             // buttons cannot swallow them.
-            if (keyData == System.Windows.Forms.Keys.Return || keyData == System.Windows.Forms.Keys.Escape)
+            if (keyData == Keys.Return || keyData == Keys.Escape)
             {
                 Stop();
                 return true;
@@ -244,7 +251,7 @@ namespace SolsaTec
             return base.ProcessCmdKey(ref msg, keyData);
         }
 
-        protected override void OnFormClosing(System.Windows.Forms.FormClosingEventArgs e)
+        protected override void OnFormClosing(FormClosingEventArgs e)
         {
             // Any close attempt before the worker ends, such as the X button or Alt+F4, becomes a
             // cancel request. The form then closes itself when the task completes.
@@ -268,27 +275,27 @@ namespace SolsaTec
     }
 
     /// <summary>Anel de progresso grande com o número no centro.</summary>
-    internal class RingGauge : System.Windows.Forms.Control, IAnimated
+    internal class RingGauge : Control, IAnimated
     {
         private float value;
         private float shown;
         private string big = "";
         private string small = "";
-        private System.Drawing.Color color = Theme.Accent;
+        private Color color = Theme.Accent;
 
         public RingGauge()
         {
-            SetStyle(System.Windows.Forms.ControlStyles.UserPaint
-                | System.Windows.Forms.ControlStyles.ResizeRedraw
-                | System.Windows.Forms.ControlStyles.AllPaintingInWmPaint
-                | System.Windows.Forms.ControlStyles.OptimizedDoubleBuffer, true);
+            SetStyle(ControlStyles.UserPaint
+                | ControlStyles.ResizeRedraw
+                | ControlStyles.AllPaintingInWmPaint
+                | ControlStyles.OptimizedDoubleBuffer, true);
             Anim.Register(this);
         }
 
-        public void Set(float v, string bigText, string smallText, System.Drawing.Color c)
+        public void Set(float v, string bigText, string smallText, Color c)
         {
             // The target is clamped to 0..1. The arc shown moves toward it on each animation tick.
-            value = System.Math.Max(0f, System.Math.Min(1f, v));
+            value = Math.Max(0f, Math.Min(1f, v));
             big = bigText;
             small = smallText;
             color = c;
@@ -304,16 +311,16 @@ namespace SolsaTec
             }
         }
 
-        protected override void OnPaint(System.Windows.Forms.PaintEventArgs e)
+        protected override void OnPaint(PaintEventArgs e)
         {
-            System.Drawing.Graphics g = e.Graphics;
+            Graphics g = e.Graphics;
             g.Clear(Anim.Back(this));
-            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            g.SmoothingMode = SmoothingMode.AntiAlias;
 
             int pen = Theme.S(14);
             // O anel é aberto em baixo.
-            var box = new System.Drawing.Rectangle(pen / 2 + 2, pen / 2 + 2, Width - pen - 4, Height - pen - 4);
-            using (var track = new System.Drawing.Pen(Theme.CardAlt, pen) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round })
+            var box = new Rectangle(pen / 2 + 2, pen / 2 + 2, Width - pen - 4, Height - pen - 4);
+            using (var track = new Pen(Theme.CardAlt, pen) { StartCap = LineCap.Round, EndCap = LineCap.Round })
             {
                 // The arc starts at 135° and sweeps 270°, which leaves the 90° gap at the bottom.
                 g.DrawArc(track, box, 135, 270);
@@ -322,18 +329,18 @@ namespace SolsaTec
             // for a near-zero value.
             if (shown > 0.005f)
             {
-                using (var p = new System.Drawing.Pen(color, pen) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round })
+                using (var p = new Pen(color, pen) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                 {
                     g.DrawArc(p, box, 135, 270 * shown);
                 }
             }
 
-            System.Windows.Forms.TextRenderer.DrawText(g, big, Theme.Huge,
-                new System.Drawing.Rectangle(0, Height / 2 - Theme.S(34), Width, Theme.S(52)),
-                Theme.Text, System.Windows.Forms.TextFormatFlags.HorizontalCenter | System.Windows.Forms.TextFormatFlags.VerticalCenter);
-            System.Windows.Forms.TextRenderer.DrawText(g, small, Theme.Small,
-                new System.Drawing.Rectangle(0, Height / 2 + Theme.S(18), Width, Theme.S(20)),
-                Theme.Muted, System.Windows.Forms.TextFormatFlags.HorizontalCenter | System.Windows.Forms.TextFormatFlags.VerticalCenter);
+            TextRenderer.DrawText(g, big, Theme.Huge,
+                new Rectangle(0, Height / 2 - Theme.S(34), Width, Theme.S(52)),
+                Theme.Text, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            TextRenderer.DrawText(g, small, Theme.Small,
+                new Rectangle(0, Height / 2 + Theme.S(18), Width, Theme.S(20)),
+                Theme.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
     }
 }

@@ -48,7 +48,7 @@ namespace SolsaTec
     sealed class TempSensor : IDisposable
     {
         bool useWmi;
-        readonly System.Collections.Generic.List<PerformanceCounter> counters = new System.Collections.Generic.List<PerformanceCounter>();
+        readonly List<PerformanceCounter> counters = new List<PerformanceCounter>();
 
         public TempSensor()
         {

@@ -44,7 +44,7 @@ namespace SolsaTec
             }
             else
             {
-                var lines = new System.Collections.Generic.List<string>();
+                var lines = new List<string>();
                 lines.Add(L.F("Sob carga total o processador ficou em {0} MHz, acima da base de {1} MHz.", r.EffectiveMhz, r.BaseMhz));
                 lines.Add(L.T("O resfriamento e a energia estão dando conta."));
                 if (tempLine != null) lines.Add(tempLine);

@@ -1,10 +1,15 @@
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Windows.Forms;
+
 namespace SolsaTec
 {
     /// <summary>
     /// Botão liga/desliga: pílula fina com a bolinha deslizando. Posição e
     /// cores são animadas, e a bolinha se estica enquanto o botão está apertado.
     /// </summary>
-    internal class ToggleSwitch : System.Windows.Forms.Control, IAnimated
+    internal class ToggleSwitch : Control, IAnimated
     {
         private bool on;
         /// <summary>
@@ -15,7 +20,7 @@ namespace SolsaTec
         private float h;       // foco do cursor
         private bool down;
 
-        public event System.EventHandler Toggled;
+        public event EventHandler Toggled;
         /// <summary>
         /// The setter changes state without raising Toggled. Only a user click raises it.
         /// </summary>
@@ -30,16 +35,16 @@ namespace SolsaTec
 
         public ToggleSwitch()
         {
-            SetStyle(System.Windows.Forms.ControlStyles.UserPaint
-                | System.Windows.Forms.ControlStyles.AllPaintingInWmPaint
-                | System.Windows.Forms.ControlStyles.OptimizedDoubleBuffer, true);
-            Size = new System.Drawing.Size(Theme.S(46), Theme.S(24));
-            Cursor = System.Windows.Forms.Cursors.Hand;
-            Margin = new System.Windows.Forms.Padding(Theme.S(10), Theme.S(2), 0, 0);
+            SetStyle(ControlStyles.UserPaint
+                | ControlStyles.AllPaintingInWmPaint
+                | ControlStyles.OptimizedDoubleBuffer, true);
+            Size = new Size(Theme.S(46), Theme.S(24));
+            Cursor = Cursors.Hand;
+            Margin = new Padding(Theme.S(10), Theme.S(2), 0, 0);
             Anim.Register(this);
         }
 
-        protected override void OnHandleCreated(System.EventArgs e)
+        protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
             // A recreated handle snaps to the current state, so the knob does not slide in from
@@ -56,21 +61,21 @@ namespace SolsaTec
             if (posMoved || hoverMoved) { Invalidate(); }
         }
 
-        protected override void OnMouseDown(System.Windows.Forms.MouseEventArgs e)
+        protected override void OnMouseDown(MouseEventArgs e)
         {
             down = true;
             Invalidate();
             base.OnMouseDown(e);
         }
 
-        protected override void OnMouseUp(System.Windows.Forms.MouseEventArgs e)
+        protected override void OnMouseUp(MouseEventArgs e)
         {
             down = false;
             Invalidate();
             base.OnMouseUp(e);
         }
 
-        protected override void OnClick(System.EventArgs e)
+        protected override void OnClick(EventArgs e)
         {
             base.OnClick(e);
             // Toggled does not flip `on`. The handler has to set Checked itself.
@@ -80,19 +85,19 @@ namespace SolsaTec
             }
         }
 
-        protected override void OnPaint(System.Windows.Forms.PaintEventArgs e)
+        protected override void OnPaint(PaintEventArgs e)
         {
-            System.Drawing.Graphics g = e.Graphics;
+            Graphics g = e.Graphics;
             g.Clear(Anim.Back(this));
-            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            g.SmoothingMode = SmoothingMode.AntiAlias;
 
             // Trilho fino, bolinha deslizando.
-            var track = new System.Drawing.Rectangle(1, 1, Width - 3, Height - 3);
-            System.Drawing.Color offBg = Anim.Mix(Theme.Border, Theme.ToggleOffHover, h);
-            System.Drawing.Color onBg = Locked
+            var track = new Rectangle(1, 1, Width - 3, Height - 3);
+            Color offBg = Anim.Mix(Theme.Border, Theme.ToggleOffHover, h);
+            Color onBg = Locked
                 ? Theme.ToggleLocked
                 : Anim.Mix(Theme.Accent, Theme.AccentHover, h);
-            using (var bg = new System.Drawing.SolidBrush(Anim.Mix(offBg, onBg, pos)))
+            using (var bg = new SolidBrush(Anim.Mix(offBg, onBg, pos)))
             using (var p = NavButton.Round(track, track.Height / 2))
             {
                 g.FillPath(bg, p);
@@ -105,8 +110,8 @@ namespace SolsaTec
             int press = down ? Theme.S(4) : 0;   // estica a bolinha ao apertar
             // At pos=1 the knob's right edge sits 3 px from the track's right edge.
             float left = track.Left + Theme.S(3) + (track.Width - knob - Theme.S(6) - press) * pos;
-            using (var kb = new System.Drawing.SolidBrush(Anim.Mix(Theme.Text, Theme.OnAccent, pos)))
-            using (var p = NavButton.Round(new System.Drawing.Rectangle((int)left, track.Top + Theme.S(3), knob + press, knob), knob / 2))
+            using (var kb = new SolidBrush(Anim.Mix(Theme.Text, Theme.OnAccent, pos)))
+            using (var p = NavButton.Round(new Rectangle((int)left, track.Top + Theme.S(3), knob + press, knob), knob / 2))
             {
                 g.FillPath(kb, p);
             }
@@ -114,40 +119,40 @@ namespace SolsaTec
     }
 
     /// <summary>Etiqueta pequena colorida para indicar "Alto/Médio/Reiniciar".</summary>
-    internal class Badge : System.Windows.Forms.Control
+    internal class Badge : Control
     {
-        private readonly System.Drawing.Color bg;
-        private readonly System.Drawing.Color fg;
+        private readonly Color bg;
+        private readonly Color fg;
 
-        public Badge(string text, System.Drawing.Color background, System.Drawing.Color foreground)
+        public Badge(string text, Color background, Color foreground)
         {
-            SetStyle(System.Windows.Forms.ControlStyles.UserPaint
-                | System.Windows.Forms.ControlStyles.AllPaintingInWmPaint
-                | System.Windows.Forms.ControlStyles.OptimizedDoubleBuffer, true);
+            SetStyle(ControlStyles.UserPaint
+                | ControlStyles.AllPaintingInWmPaint
+                | ControlStyles.OptimizedDoubleBuffer, true);
             Text = text;
             bg = background;
             fg = foreground;
             Font = Theme.Small;
-            System.Drawing.Size s = System.Windows.Forms.TextRenderer.MeasureText(text, Font, System.Drawing.Size.Empty,
-                System.Windows.Forms.TextFormatFlags.NoPadding);
+            Size s = TextRenderer.MeasureText(text, Font, Size.Empty,
+                TextFormatFlags.NoPadding);
             // Width is the text width plus 8 px of padding on each side. Height is fixed at 22.
-            Size = new System.Drawing.Size(s.Width + Theme.S(16), Theme.S(22));
-            Margin = new System.Windows.Forms.Padding(Theme.S(6), Theme.S(3), 0, 0);
+            Size = new Size(s.Width + Theme.S(16), Theme.S(22));
+            Margin = new Padding(Theme.S(6), Theme.S(3), 0, 0);
         }
 
-        protected override void OnPaint(System.Windows.Forms.PaintEventArgs e)
+        protected override void OnPaint(PaintEventArgs e)
         {
-            System.Drawing.Graphics g = e.Graphics;
+            Graphics g = e.Graphics;
             g.Clear(Anim.Back(this));
-            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            using (var b = new System.Drawing.SolidBrush(bg))
-            using (var r = NavButton.Round(new System.Drawing.Rectangle(0, 0, Width - 1, Height - 1), Theme.S(6)))
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            using (var b = new SolidBrush(bg))
+            using (var r = NavButton.Round(new Rectangle(0, 0, Width - 1, Height - 1), Theme.S(6)))
             {
                 g.FillPath(b, r);
             }
-            System.Windows.Forms.TextRenderer.DrawText(g, Text, Font, new System.Drawing.Rectangle(0, 0, Width, Height), fg,
-                System.Windows.Forms.TextFormatFlags.HorizontalCenter | System.Windows.Forms.TextFormatFlags.VerticalCenter
-                | System.Windows.Forms.TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(g, Text, Font, new Rectangle(0, 0, Width, Height), fg,
+                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter
+                | TextFormatFlags.NoPadding);
         }
 
         public static Badge ForImpact(Impact i)
@@ -169,23 +174,23 @@ namespace SolsaTec
     /// <summary>Caixinha de dado resumido: rótulo, valor e linha de apoio.</summary>
     internal class MetricTile : RoundPanel
     {
-        private readonly System.Windows.Forms.Label label;
-        private readonly System.Windows.Forms.Label value;
-        private readonly System.Windows.Forms.Label sub;
+        private readonly Label label;
+        private readonly Label value;
+        private readonly Label sub;
 
-        public MetricTile(string lbl, string val, string subText, System.Drawing.Color valueColor)
+        public MetricTile(string lbl, string val, string subText, Color valueColor)
         {
             Hoverable = true;   // o cartão também reage ao cursor
             Height = Theme.S(88);
-            label = new System.Windows.Forms.Label { Text = lbl, Font = Theme.Small, ForeColor = Theme.Muted, AutoSize = false, AutoEllipsis = true, BackColor = System.Drawing.Color.Transparent };
-            value = new System.Windows.Forms.Label { Text = val, Font = Theme.Subtitle, ForeColor = valueColor, AutoSize = false, AutoEllipsis = true, BackColor = System.Drawing.Color.Transparent };
-            sub = new System.Windows.Forms.Label { Text = subText, Font = Theme.Small, ForeColor = Theme.Muted, AutoSize = false, AutoEllipsis = true, BackColor = System.Drawing.Color.Transparent };
+            label = new Label { Text = lbl, Font = Theme.Small, ForeColor = Theme.Muted, AutoSize = false, AutoEllipsis = true, BackColor = Color.Transparent };
+            value = new Label { Text = val, Font = Theme.Subtitle, ForeColor = valueColor, AutoSize = false, AutoEllipsis = true, BackColor = Color.Transparent };
+            sub = new Label { Text = subText, Font = Theme.Small, ForeColor = Theme.Muted, AutoSize = false, AutoEllipsis = true, BackColor = Color.Transparent };
             Controls.Add(label);
             Controls.Add(value);
             Controls.Add(sub);
         }
 
-        protected override void OnLayout(System.Windows.Forms.LayoutEventArgs e)
+        protected override void OnLayout(LayoutEventArgs e)
         {
             base.OnLayout(e);
             // OnLayout can fire from the base constructor before the labels are assigned.
