@@ -355,7 +355,7 @@ namespace SolsaTec
         public static string Capture()
         {
             var sb = new StringBuilder();
-            sb.AppendLine("solsaTec 0.9.3 - perfil global NVIDIA - " + DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture));
+            sb.AppendLine("solsaTec " + MainForm.Version + " - perfil global NVIDIA - " + DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture));
             sb.AppendLine("id\tnome\ttipo\tlocal\tpredefinido\tvalor");
             Session(delegate(IntPtr s, IntPtr p)
             {
@@ -388,7 +388,7 @@ namespace SolsaTec
                             // is treated as an error.
                             if (r == END_ENUM || n == 0) break;
                             Check(r, "EnumSettings");
-                            for (int i = 0; i < (int)n; i++)
+                            for (int i = 0; i < n; i++)
                             {
                                 var v = Read(buf + i * size);
                                 if (!seen.Add(v.Id)) continue;
